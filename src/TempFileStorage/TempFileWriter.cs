@@ -171,6 +171,7 @@ namespace TempFileStorage
             public void SetDirectory(string directory)
             {
                 this.directory = directory;
+                this.timer = new System.Threading.Timer(this.RemoveExpiredFiles, null, 0, 600000);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -205,7 +206,7 @@ namespace TempFileStorage
 
             private System.Threading.Timer timer;
 
-            private string directory;
+            private string directory = string.Empty;
         }
     }
 }

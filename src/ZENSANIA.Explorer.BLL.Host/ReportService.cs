@@ -36,7 +36,7 @@ namespace ZENSANIA.Reporting
             {
                 RdlSilverRender render = new RdlSilverRender();
                 render.BaseUrl = rdlRender.BaseUrl;
-                render.BaseDirectory = rdlRender.BaseUrl;
+                render.BaseDirectory = rdlRender.BaseDirectory;
                 render.ImageDirectory = rdlRender.ImageDirectory;
                 ReportMetadata reportMetadata = SerializeHelper.DeserializeXml<ReportMetadata>(enReport.Metadata);
                 render.SourceRdl = reportMetadata.Define;

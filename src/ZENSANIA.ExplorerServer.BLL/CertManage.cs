@@ -93,7 +93,7 @@ namespace ZENSANIA.Explorer.BLL
         {
             Certificate cert = new Certificate() { Guid = guid.ToString() };
             cert.Refresh();
-            if (cert.Exists)
+            if (!cert.Exists)
                 throw new Exception("审批未通过!");
             if ( cert.CertState == 4)
                 throw new Exception("证书已被吊销!");
@@ -113,7 +113,7 @@ namespace ZENSANIA.Explorer.BLL
         {
             Certificate c = new Certificate() { Guid = guid.ToString() };
             c.Refresh();
-            if (c.Exists)
+            if (!c.Exists)
                 throw new Exception("原始证书不存在!");
             if (c.LoginID != loginID)
                 throw new Exception("只有申请人才能更新证书!");
@@ -160,7 +160,7 @@ namespace ZENSANIA.Explorer.BLL
         {
             Certificate c = new Certificate() { Guid = guid.ToString() };
             c.Refresh();
-            if (c.Exists)
+            if (!c.Exists)
                 throw new Exception("没有这个证书!");
             if (c.LoginID != loginID)
                 throw new Exception("只有申请人才能吊销证书!");

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Data.Common;
 using System.Data;
-using ZENSANIA.Explorer.Properties;
-using ZENSANIA.Attribute;
 using ZENSANIA.Services;
 using ZENSANIA.Security;
 using ZENSANIA.Data;

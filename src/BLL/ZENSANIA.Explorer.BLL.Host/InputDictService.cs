@@ -5,7 +5,6 @@ using ZENSANIA.Data;
 using ZENSANIA.Data.Access;
 using ZENSANIA.Data.Linq;
 using ZENSANIA.Data.ORM;
-using ZENSANIA.Data.Linq.Translator;
 using ZENSANIA.Explorer.BLL.Contracts.Services;
 using ZENSANIA.Explorer.Entities;
 

@@ -46,8 +46,8 @@ namespace ZENSANIA.Explorer.BLL
                         acl.PType = PrivilegerType.ModuleAdmininterator;
                         acl.PValue = 15;
                         acl.Insert();
-                        trans.Commit();
                     }
+                    trans.Commit();
                 }
             }
         }

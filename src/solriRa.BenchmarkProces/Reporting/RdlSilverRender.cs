@@ -80,6 +80,16 @@ namespace ZENSANIA.Reporting
         float m_PointsPerInch;
         #endregion
 
+        /// <summary>
+        /// Initializes a new instance with a screen resolution of 96 pixels per inch.
+        /// </summary>
+        public RdlSilverRender()
+        {
+            m_DpiX = m_DpiY = 96;
+            m_PointsPerInch = 72;
+            m_images = new Dictionary<string, PageImage>();
+        }
+
         #region Properties
         /// <summary>
         /// Gets or sets the RDL string.

@@ -9,7 +9,6 @@ using ZENSANIA.Data.Linq;
 using ZENSANIA.Services;
 using ZENSANIA.Explorer.BLL.Contracts;
 using ZENSANIA.Explorer.Entities;
-using ZENSANIA.Security.Password;
 using System.Security;
 
 namespace ZENSANIA.Explorer.BLL
