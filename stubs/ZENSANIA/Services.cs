@@ -99,7 +99,7 @@ namespace ZENSANIA.Security
             return first.Concat(second).ToArray();
         }
 
-        public static new bool Equals(byte[] first, byte[] second)
+        public static bool Equals(byte[] first, byte[] second)
         {
             return first.SequenceEqual(second);
         }
