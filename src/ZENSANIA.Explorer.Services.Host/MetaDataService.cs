@@ -78,7 +78,7 @@ namespace ZENSANIA.Explorer.BLL
                     MetaVersionTag metaTag = new MetaVersionTag();
                     metaTag.MetaID = meta.MetaID;
                     metaTag.ID = Guid.NewGuid().ToString().ToUpper();
-                    metaTag.Version = meta.Version;
+                    metaTag.Version = meta.Version + 1;
                     metaTag.FCTime = metaTag.LMtime = ZENSANIA.Environment.NowTime;
                     metaTag.LoginID = meta.LoginID;
                     metaTag.Tag = Tags;
