@@ -33,7 +33,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
         private string Save(string login, string password, string role, params string[] acls)
         {
             string module = Id();
-            new Module { Guid = module, Name = "m" }.Insert();
+            new Module { Guid = module, Name = "m", Type = "T" }.Insert();
             service.UpdateAccount(new Account { LoginID = login, Name = "n" }, password, new List<string> { role },
                 acls.Concat(new[] { module }).Select(o => new ACL { Privileger = login, PObject = o }).ToList());
             return module;
