@@ -18,6 +18,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             new ACL { Privileger = privileger, PType = type, PObject = obj, PValue = value }.Insert();
             return obj;
         }
+
         internal static string Mod(string group, int attributes = 0, string type = "T")
         {
             string m = Id();
@@ -25,25 +26,30 @@ namespace ZENSANIA.Explorer.BLL.Tests
             new ModuleGroup { GroupID = group, ObjectID = m }.Insert();
             return m;
         }
+
         internal static string Group(string parent = null, int attributes = 0)
         {
             string g = Id();
             new NavigateGroup { ID = g, ParentID = parent, Attributes = attributes }.Insert();
             return g;
         }
+
         internal static string[] Rows<T>(Func<DbEntities, IQueryable<T>> table, Func<T, bool> where, Func<T, object> value)
         {
             using (DbEntities db = new DbEntities())
                 return table(db).Where(where).Select(x => value(x).ToString()).OrderBy(s => s).ToArray();
         }
+
         private static string[] Acls(string privileger)
         {
             return Rows(d => d.ACLs, a => a.Privileger == privileger, a => a.PType + a.PObject + a.PValue);
         }
+
         private static void Grant(string login, string role)
         {
             new AccountGrouping { LoginID = login, RoleName = role }.Insert();
         }
+
         [Fact]
         public void UpdateRoleSavesItAndReplacesItsAccountsAndModuleAcls()
         {
@@ -55,6 +61,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { b }, Rows(d => d.AccountGroupings, x => x.RoleName == role, x => x.LoginID));
             Assert.Equal(new[] { "2" + m + "7", "2" + other + "1" }.OrderBy(s => s), Acls(role));
         }
+
         [Fact]
         public void DeleteRoleRemovesItsGroupingsAndModuleAcls()
         {
@@ -67,6 +74,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(Rows(d => d.AccountGroupings, x => x.RoleName == role, x => x.LoginID));
             Assert.Empty(Acls(role));
         }
+
         [Fact]
         public void GetRolesReturnsOnlyTheRolesOfTheLogin()
         {
@@ -76,6 +84,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Grant(login, r1);
             Assert.Equal(new[] { r1 }, Service<IRoleService>().GetRoles(login).Select(r => r.Name));
         }
+
         [Fact]
         public void UpdatePermissionsReplacesNavigationOrAllAclsOfTheType()
         {
@@ -86,6 +95,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             service.UpdatePermissions(who, 1, new List<string> { g1 }, false);
             Assert.Equal(new[] { "1" + g1 + "15", "2" + g1 + "15" }, Acls(who));
         }
+
         [Fact]
         public void DemandGivesTheHighestAclOfTheUserAndItsRolesOrEverythingToAdmin()
         {
@@ -99,6 +109,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(12, Service<IACLService>().Demand(module, user));
             Assert.Equal(int.MaxValue, Service<IACLService>().Demand(module, "ADMIN"));
         }
+
         [Fact]
         public void DemandWithPrivilegesTestsAllTheirBits()
         {
@@ -108,6 +119,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.True(Service<IACLService>().Demand(module, user, 4));
             Assert.False(Service<IACLService>().Demand(module, user, 6));
         }
+
         [Fact]
         public void ClearRemovesAclsByObjectByPrivilegerAndByBoth()
         {
@@ -123,6 +135,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(Acls(q).Concat(Acls(r)));
             Assert.Equal(new[] { "1" + o2 + "15" }, Acls(p));
         }
+
         [Fact]
         public void GetNavigationGivesTheModulesOfTheUsersAndRolesAclsInTheirGroupsWithParents()
         {
@@ -136,6 +149,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { m1, m2 }.OrderBy(s => s), result.Modules.Select(x => x.Guid).OrderBy(s => s));
             Assert.Equal(new[] { g, parent }.OrderBy(s => s), result.Groups.Select(x => x.ID).OrderBy(s => s));
         }
+
         [Fact]
         public void GetNavigationGivesTheSystemUserItsPrefixedModulesWithoutAcls()
         {
@@ -144,6 +158,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Mod(g, 0, "ZENSANIA.C");
             Assert.Equal(new[] { m }, Service<INavigationService>().GetNavigation("system").Modules.Where(x => x.GroupID == g).Select(x => x.Guid));
         }
+
         [Fact]
         public void GetNavigationKeepsOnlyGroupsWithAclsWhenTheUserNavigationSettingIsOn()
         {

@@ -20,15 +20,18 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return new DataEntityQuery<Account>().FirstOrDefault(a => a.LoginID == login);
         }
 
+
         private static List<string> Roles(string login)
         {
             return new DataEntityQuery<AccountGrouping>().Where(g => g.LoginID == login).Select(g => g.RoleName).ToList();
         }
 
+
         private static List<string> Acls(string login)
         {
             return new DataEntityQuery<ACL>().Where(a => a.Privileger == login).Select(a => a.PObject).ToList();
         }
+
 
         private string Save(string login, string password, string role, params string[] acls)
         {
@@ -38,6 +41,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
                 acls.Concat(new[] { module }).Select(o => new ACL { Privileger = login, PObject = o }).ToList());
             return module;
         }
+
 
         [Fact]
         public void UpdateAccountReplacesRolesAndOnlyModuleAclsAndKeepsAnUngivenPassword()
@@ -55,6 +59,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.True(service.VerifyPassword(login, "pw2"));
         }
 
+
         [Fact]
         public void UpdateAccountRollsBackWhenAnAclFails()
         {
@@ -63,6 +68,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Null(Stored(login));
             Assert.Empty(Roles(login));
         }
+
 
         [Fact]
         public void VerifyPasswordTellsRightFromWrongAndRefusesUnknownLogins()
@@ -74,6 +80,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("“" + unknown + "”登录账号不存在", Assert.Throws<SecurityException>(() => service.VerifyPassword(unknown, "secret")).Message);
         }
 
+
         [Fact]
         public void OnePasswordIsHashedWithADifferentSaltForEachAccount()
         {
@@ -83,6 +90,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.NotEqual(Stored(first).Password, Stored(second).Password);
             Assert.True(service.VerifyPassword(second, "same"));
         }
+
 
         [Fact]
         public void UpdatePasswordReplacesThePasswordAndKeepsTheAccount()
@@ -95,6 +103,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("n", Stored(login).Name);
         }
 
+
         [Fact]
         public void GetAccountsReturnsOnlyTheAccountsOfTheRole()
         {
@@ -103,6 +112,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Save(Id(), "pw", Id());
             Assert.Equal(new[] { member }, service.GetAccounts(role).Select(a => a.LoginID));
         }
+
 
         [Fact]
         public void DeleteRemovesTheAccountItsGroupingsAndItsModuleAcls()
@@ -114,6 +124,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(Roles(login));
             Assert.Equal(new[] { other }, Acls(login));
         }
+
 
         [Fact]
         public void DeleteOrganizationRefusesOnesWithAccountsOrChildren()

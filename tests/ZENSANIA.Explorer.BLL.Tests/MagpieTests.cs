@@ -20,10 +20,12 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return new DataEntityQuery<T>().Where(where).ToList();
         }
 
+
         private static List<string> Members(string crowd)
         {
             return Rows<AccountCrowd>(m => m.CrowdID == crowd).Select(m => m.LoginID).ToList();
         }
+
 
         private string NewCrowd(string master, params string[] members)
         {
@@ -33,15 +35,18 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return crowd;
         }
 
+
         private bool Befriend(string login, string friend, string group = "G")
         {
             return service.AddFriend(new Friend { LoginID = login, FriendID = friend, GroupID = group });
         }
 
+
         private static void Refused(string message, Action action)
         {
             Assert.Contains(message, Assert.Throws<BusinessTipException>(action).Message);
         }
+
 
         [Fact]
         public void GetContactGroupsFriendsAndListsTheUsersCrowds()
@@ -63,6 +68,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equivalent(new[] { joined + other, joined + user, mine + user }, contact.AccountCrowds.Select(m => m.CrowdID + m.LoginID), true);
         }
 
+
         [Fact]
         public void SaveFriendGroupInsertsRenamesAndRefusesDuplicates()
         {
@@ -73,6 +79,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { "b" }, Rows<FriendGroup>(g => g.LoginID == user).Select(g => g.Name));
         }
 
+
         [Fact]
         public void AddFriendAddsAFriendOnlyOnce()
         {
@@ -81,6 +88,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.False(Befriend(user, friend));
             Assert.Single(Rows<Friend>(f => f.LoginID == user));
         }
+
 
         [Fact]
         public void DeleteFriendRemovesTheFriendshipInBothDirections()
@@ -93,6 +101,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { c }, Rows<Friend>(f => f.LoginID == a || f.LoginID == b).Select(f => f.FriendID));
         }
 
+
         [Fact]
         public void CreateAccountStoresAVerifiablePasswordAndRefusesADuplicate()
         {
@@ -102,6 +111,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Refused("[" + login + "]已经存在", () => service.CreateAccount(new Account { LoginID = login, Name = "x" }, "pw"));
             Assert.Equal(new[] { "n" }, Rows<Account>(a => a.LoginID == login).Select(a => a.Name));
         }
+
 
         [Fact]
         public void UpdateAccountChangesOnlyTheListedMembers()
@@ -116,6 +126,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("a", Rows<Account>(a => a.LoginID == other).Single().Name);
         }
 
+
         [Fact]
         public void UpdateCrowdCreatesACrowdWithItsMasterAsMemberAndRenamesIt()
         {
@@ -124,6 +135,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { "b" }, Rows<Crowd>(c => c.ID == crowd).Select(c => c.Name));
             Assert.Equal(new[] { master }, Members(crowd));
         }
+
 
         [Fact]
         public void UpdateCrowdRefusesANameTheMasterAlreadyUses()
@@ -134,6 +146,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equivalent(new[] { first, second }, Rows<Crowd>(c => c.Master == master).Select(c => c.Name), true);
         }
 
+
         [Fact]
         public void CrowdAddRefusesAnUnknownCrowdAndAddsEachMemberOnce()
         {
@@ -141,6 +154,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Refused("没有找到", () => service.CrowdAdd(Id(), new List<string> { member }));
             Assert.Equivalent(new[] { master, member }, Members(crowd), true);
         }
+
 
         [Fact]
         public void CrowdDismissIsLeftToTheMasterAndRemovesTheMembers()
@@ -152,6 +166,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(Members(crowd));
         }
 
+
         [Fact]
         public void CrowdExitLetsAMemberLeaveButNotTheMaster()
         {
@@ -161,12 +176,14 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { master }, Members(crowd));
         }
 
+
         [Fact]
         public void SeachCrowdsFindsCrowdsByPartOfTheirName()
         {
             string crowd = NewCrowd(Id());
             Assert.Equal(new[] { crowd }, service.SeachCrowds(crowd.Substring(1, 30)).Select(c => c.ID));
         }
+
 
         [Fact]
         public void SeachFriendsFindsAccountsByPartOfTheirNameOrLogin()

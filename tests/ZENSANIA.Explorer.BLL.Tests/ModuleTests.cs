@@ -19,18 +19,22 @@ namespace ZENSANIA.Explorer.BLL.Tests
             using (DbEntities db = new DbEntities())
                 return db.Modules.SingleOrDefault(m => m.Guid == guid);
         }
+
         private static string[] AclsOn(string obj)
         {
             return Rows(d => d.ACLs, a => a.PObject == obj, a => a.Privileger + a.PType + a.PValue);
         }
+
         private static string[] Members(string group)
         {
             return Rows(d => d.ModuleGroups, x => x.GroupID == group, x => x.ObjectID);
         }
+
         private static string[] Items(string login)
         {
             return Rows(d => d.DesktopItems, i => i.LoginID == login, i => i.PObject + i.Counter);
         }
+
         [Fact]
         public void InstallModuleStoresANewModuleWithOnlyTheSaAcl()
         {
@@ -40,6 +44,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("M0", s.Name + s.SortCode + s.Url);
             Assert.Equal(new[] { "sa315" }, AclsOn(m.Guid));
         }
+
         [Fact]
         public void InstallModuleStoresTheChangesOfAnExistingModule()
         {
@@ -50,6 +55,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("N5u", s.Name + s.SortCode + s.Url);
             Assert.Equal(new[] { "x115" }, AclsOn(m.Guid));
         }
+
         [Fact]
         public void UnstallModuleRemovesItItsAclsAndModuleGroups()
         {
@@ -59,6 +65,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(AclsOn(m));
             Assert.Equal(new[] { other }, Members(g));
         }
+
         [Fact]
         public void UpdateModuleStoresItAndReplacesItsAcls()
         {
@@ -68,6 +75,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("N", Stored(m.Guid).Name);
             Assert.Equal(new[] { "y23" }, AclsOn(m.Guid));
         }
+
         [Fact]
         public void GetModulesReturnsTheModulesOfTheGroup()
         {
@@ -75,6 +83,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             string m = Mod(g.ToString().ToUpper());
             Assert.Equal(new[] { m }, Service<IModuleService>().GetModules(g).Select(x => x.Guid));
         }
+
         [Fact]
         public void UpdateSortCodeChangesOnlySortCodeAndTime()
         {
@@ -85,6 +94,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.NotEqual(DateTime.MinValue, s.LMTime);
             Assert.Equal(5, Stored(other).SortCode);
         }
+
         [Fact]
         public void GetDesktopItemsSeedsOnceFromTheUsedModules()
         {
@@ -95,6 +105,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             service.GetDesktopItems(login);
             Assert.Equal(first.Select(s => s + 0).OrderBy(s => s), Items(login));
         }
+
         [Fact]
         public void UpdateDesktopItemCounterIncrementsOnlyThatItem()
         {
@@ -104,6 +115,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Service<IDesktopService>().UpdateDesktopItemCounter(login, a);
             Assert.Equal(new[] { a + 5, b + 0 }.OrderBy(s => s), Items(login));
         }
+
         [Fact]
         public void AddMemberLinksTheModulesToTheGroup()
         {
@@ -111,6 +123,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Service<IGroupService>().AddMember(new NavigateGroup { ID = g }, new List<string> { a, b });
             Assert.Equal(new[] { a, b }.OrderBy(s => s), Members(g));
         }
+
         [Fact]
         public void RemoveMemberUnlinksOnlyTheGivenModulesOfTheGroup()
         {
@@ -120,6 +133,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { b }, Members(g));
             Assert.Equal(new[] { a }, Members(g2));
         }
+
         [Fact]
         public void UpdateGroupSavesTheGroupAndReplacesItsModulesOrNothingWhenItFails()
         {
@@ -134,6 +148,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { "B" }, Rows(d => d.NavigateGroups, x => x.ID == g.ID, x => x.Name));
             Assert.Equal(new[] { b }, Members(g.ID));
         }
+
         [Fact]
         public void DeleteGroupRemovesItAndItsModules()
         {
@@ -143,6 +158,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(Rows(d => d.NavigateGroups, x => x.ID == g, x => x.ID).Concat(Members(g)));
             Assert.Equal(new[] { a }, Members(other));
         }
+
         [Fact]
         public void GetSubGroupsReturnsTheChildGroupsOrThoseHavingAllTheGivenBits()
         {

@@ -778,8 +778,8 @@ namespace ZENSANIA.Reporting
 
             Rectangle sr = new Rectangle(pb.Left + PtToPixX(si.PaddingLeft),
                 pb.Top + PtToPixY(si.PaddingTop),
-                pb.Width - PtToPixX(si.PaddingLeft - si.PaddingRight),
-                pb.Height - PtToPixY(si.PaddingTop - si.PaddingBottom));
+                pb.Width - PtToPixX(si.PaddingLeft + si.PaddingRight),
+                pb.Height - PtToPixY(si.PaddingTop + si.PaddingBottom));
 
             xb.AppendFormat(@"
 <Rectangle Canvas.Left=""{0}"" Canvas.Top=""{1}"" Height=""{2}"" Width=""{3}""", sr.Left, sr.Top, sr.Height, sr.Width);
@@ -811,8 +811,8 @@ namespace ZENSANIA.Reporting
             Rectangle r = new Rectangle(
                 pb.Left + PtToPixX(si.PaddingLeft),
                 pb.Top + PtToPixY(si.PaddingTop),
-                pb.Width - PtToPixX(si.PaddingLeft - si.PaddingRight),
-                pb.Height - PtToPixY(si.PaddingTop - si.PaddingBottom));
+                pb.Width - PtToPixX(si.PaddingLeft + si.PaddingRight),
+                pb.Height - PtToPixY(si.PaddingTop + si.PaddingBottom));
 
             xb.AppendFormat(@"
 <TextBlock FontFamily=""{0}"" FontSize=""{1}"" Canvas.Left=""{2}"" Canvas.Top=""{3}"" Height=""{4}"" Width=""{5}""",
@@ -910,8 +910,8 @@ namespace ZENSANIA.Reporting
 
             sr = new Rectangle(pb.Left + PtToPixX(si.PaddingLeft),
                 pb.Top + PtToPixY(si.PaddingTop),
-                pb.Width - PtToPixX(si.PaddingLeft - si.PaddingRight),
-                pb.Height - PtToPixY(si.PaddingTop - si.PaddingBottom));
+                pb.Width - PtToPixX(si.PaddingLeft + si.PaddingRight),
+                pb.Height - PtToPixY(si.PaddingTop + si.PaddingBottom));
 
             file = TempFileStorage.TempFileWriter.WriteTempFile(System.IO.Path.Combine(BaseDirectory, ImageDirectory), pi.ImageData);
             file = string.Concat(ImageDirectory, @"\", file);
