@@ -20,18 +20,15 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return new DataEntityQuery<Account>().FirstOrDefault(a => a.LoginID == login);
         }
 
-
         private static List<string> Roles(string login)
         {
             return new DataEntityQuery<AccountGrouping>().Where(g => g.LoginID == login).Select(g => g.RoleName).ToList();
         }
 
-
         private static List<string> Acls(string login)
         {
             return new DataEntityQuery<ACL>().Where(a => a.Privileger == login).Select(a => a.PObject).ToList();
         }
-
 
         private string Save(string login, string password, string role, params string[] acls)
         {
@@ -41,7 +38,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
                 acls.Concat(new[] { module }).Select(o => new ACL { Privileger = login, PObject = o }).ToList());
             return module;
         }
-
 
         [Fact]
         public void UpdateAccountReplacesRolesAndOnlyModuleAclsAndKeepsAnUngivenPassword()
@@ -59,7 +55,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.True(service.VerifyPassword(login, "pw2"));
         }
 
-
         [Fact]
         public void UpdateAccountRollsBackWhenAnAclFails()
         {
@@ -68,7 +63,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Null(Stored(login));
             Assert.Empty(Roles(login));
         }
-
 
         [Fact]
         public void VerifyPasswordTellsRightFromWrongAndRefusesUnknownLogins()
@@ -80,7 +74,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("“" + unknown + "”登录账号不存在", Assert.Throws<SecurityException>(() => service.VerifyPassword(unknown, "secret")).Message);
         }
 
-
         [Fact]
         public void OnePasswordIsHashedWithADifferentSaltForEachAccount()
         {
@@ -90,7 +83,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.NotEqual(Stored(first).Password, Stored(second).Password);
             Assert.True(service.VerifyPassword(second, "same"));
         }
-
 
         [Fact]
         public void UpdatePasswordReplacesThePasswordAndKeepsTheAccount()
@@ -103,7 +95,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("n", Stored(login).Name);
         }
 
-
         [Fact]
         public void GetAccountsReturnsOnlyTheAccountsOfTheRole()
         {
@@ -112,7 +103,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Save(Id(), "pw", Id());
             Assert.Equal(new[] { member }, service.GetAccounts(role).Select(a => a.LoginID));
         }
-
 
         [Fact]
         public void DeleteRemovesTheAccountItsGroupingsAndItsModuleAcls()
@@ -124,7 +114,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(Roles(login));
             Assert.Equal(new[] { other }, Acls(login));
         }
-
 
         [Fact]
         public void DeleteOrganizationRefusesOnesWithAccountsOrChildren()

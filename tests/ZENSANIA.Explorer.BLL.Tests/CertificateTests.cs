@@ -18,7 +18,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return Service<ICertificateService>();
         }
 
-
         private static Guid Plant(string login, int state, int endDays, int startDays = 0)
         {
             Guid guid = Guid.NewGuid();
@@ -26,24 +25,20 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return guid;
         }
 
-
         private static Certificate Row(Guid guid)
         {
             return new DataEntityQuery<Certificate>().Single(c => c.Guid == guid.ToString());
         }
-
 
         private static Guid[] Guids(IEnumerable<Certificate> list)
         {
             return list.Select(c => new Guid(c.Guid)).ToArray();
         }
 
-
         private static void Fails(string message, Action action)
         {
             Assert.Equal(message, Assert.Throws<Exception>(action).Message);
         }
-
 
         private static void GuidFails(int state, int endDays, string message)
         {
@@ -52,13 +47,11 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Fails(message, () => Certs().GetCertGuid(login));
         }
 
-
         private static void AssertCarriesItsKey(Certificate c)
         {
             X509Certificate2 x509 = new X509Certificate2(Convert.FromBase64String(c.CertInfo));
             Assert.Equal(Convert.FromBase64String(c.PrivateKey.Split('|')[5]), ((RSACryptoServiceProvider)x509.PublicKey.Key).ExportParameters(false).Modulus);
         }
-
 
         [Fact]
         public void ApplyStoresACertificateWithTheNewKeyAndRefusesASecondWhileOneIsValidOrPending()
@@ -74,7 +67,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Fails("您已申请过证书,请先到后台获得审批后再申请!", () => Certs().Apply(pending, "pw", null, 0));
         }
 
-
         [Fact]
         public void GetCertGuidAndGetCertReturnTheValidCertificate()
         {
@@ -83,7 +75,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(guid, Certs().GetCertGuid(login));
             Assert.Equal("info\nkey", Certs().GetCert(guid));
         }
-
 
         [Fact]
         public void GetCertGuidRefusesMissingPendingUpdatedRevokedAndExpiredCertificates()
@@ -94,7 +85,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             GuidFails(4, 10, "证书已被吊销!");
             GuidFails(2, -1, "证书已过期!");
         }
-
 
         [Fact]
         public void UpdateCertIssuesANewCertificateOnlyForItsApplicant()
@@ -112,7 +102,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Fails("证书已更新!", () => Certs().UpdateCert(login, "pw", Plant(login, 3, 10)));
         }
 
-
         [Fact]
         public void RevokeCertSetsStateFourAfterWhichTheCertificateIsRefused()
         {
@@ -129,7 +118,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Fails("证书已更新!", () => Certs().GetCert(updated));
         }
 
-
         [Fact]
         public void AnUnknownCertificateIsRefusedByGetCertUpdateCertAndRevokeCert()
         {
@@ -138,7 +126,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Fails("原始证书不存在!", () => Certs().UpdateCert(Id(), "pw", guid));
             Fails("没有这个证书!", () => Certs().RevokeCert(Id(), "pw", guid));
         }
-
 
         [Fact]
         public void GetCertificateListFiltersByLoginStateAndEndTime()

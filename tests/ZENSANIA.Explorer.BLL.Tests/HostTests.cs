@@ -15,7 +15,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Contains("\"Name\": \"Alice\"", Host("IAccountService", "GetAccounts", "\"" + role + "\"").Item2);
         }
 
-
         [Fact]
         public void HostPrintsAFailureOnStandardErrorAndExitsWithOne()
         {
@@ -23,7 +22,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(1, result.Item1);
             Assert.Contains("登录账号不存在", result.Item3);
         }
-
 
         [Fact]
         public void HostPicksAnOverloadByParameterTypesAndPrintsJobMessages()

@@ -20,12 +20,10 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return new DataEntityQuery<T>().Where(where).ToList();
         }
 
-
         private static List<string> Members(string crowd)
         {
             return Rows<AccountCrowd>(m => m.CrowdID == crowd).Select(m => m.LoginID).ToList();
         }
-
 
         private string NewCrowd(string master, params string[] members)
         {
@@ -35,18 +33,15 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return crowd;
         }
 
-
         private bool Befriend(string login, string friend, string group = "G")
         {
             return service.AddFriend(new Friend { LoginID = login, FriendID = friend, GroupID = group });
         }
 
-
         private static void Refused(string message, Action action)
         {
             Assert.Contains(message, Assert.Throws<BusinessTipException>(action).Message);
         }
-
 
         [Fact]
         public void GetContactGroupsFriendsAndListsTheUsersCrowds()
@@ -68,7 +63,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equivalent(new[] { joined + other, joined + user, mine + user }, contact.AccountCrowds.Select(m => m.CrowdID + m.LoginID), true);
         }
 
-
         [Fact]
         public void SaveFriendGroupInsertsRenamesAndRefusesDuplicates()
         {
@@ -79,7 +73,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { "b" }, Rows<FriendGroup>(g => g.LoginID == user).Select(g => g.Name));
         }
 
-
         [Fact]
         public void AddFriendAddsAFriendOnlyOnce()
         {
@@ -88,7 +81,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.False(Befriend(user, friend));
             Assert.Single(Rows<Friend>(f => f.LoginID == user));
         }
-
 
         [Fact]
         public void DeleteFriendRemovesTheFriendshipInBothDirections()
@@ -101,7 +93,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { c }, Rows<Friend>(f => f.LoginID == a || f.LoginID == b).Select(f => f.FriendID));
         }
 
-
         [Fact]
         public void CreateAccountStoresAVerifiablePasswordAndRefusesADuplicate()
         {
@@ -111,7 +102,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Refused("[" + login + "]已经存在", () => service.CreateAccount(new Account { LoginID = login, Name = "x" }, "pw"));
             Assert.Equal(new[] { "n" }, Rows<Account>(a => a.LoginID == login).Select(a => a.Name));
         }
-
 
         [Fact]
         public void UpdateAccountChangesOnlyTheListedMembers()
@@ -126,7 +116,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("a", Rows<Account>(a => a.LoginID == other).Single().Name);
         }
 
-
         [Fact]
         public void UpdateCrowdCreatesACrowdWithItsMasterAsMemberAndRenamesIt()
         {
@@ -135,7 +124,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { "b" }, Rows<Crowd>(c => c.ID == crowd).Select(c => c.Name));
             Assert.Equal(new[] { master }, Members(crowd));
         }
-
 
         [Fact]
         public void UpdateCrowdRefusesANameTheMasterAlreadyUses()
@@ -146,7 +134,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equivalent(new[] { first, second }, Rows<Crowd>(c => c.Master == master).Select(c => c.Name), true);
         }
 
-
         [Fact]
         public void CrowdAddRefusesAnUnknownCrowdAndAddsEachMemberOnce()
         {
@@ -154,7 +141,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Refused("没有找到", () => service.CrowdAdd(Id(), new List<string> { member }));
             Assert.Equivalent(new[] { master, member }, Members(crowd), true);
         }
-
 
         [Fact]
         public void CrowdDismissIsLeftToTheMasterAndRemovesTheMembers()
@@ -166,7 +152,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Empty(Members(crowd));
         }
 
-
         [Fact]
         public void CrowdExitLetsAMemberLeaveButNotTheMaster()
         {
@@ -176,14 +161,12 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { master }, Members(crowd));
         }
 
-
         [Fact]
         public void SeachCrowdsFindsCrowdsByPartOfTheirName()
         {
             string crowd = NewCrowd(Id());
             Assert.Equal(new[] { crowd }, service.SeachCrowds(crowd.Substring(1, 30)).Select(c => c.ID));
         }
-
 
         [Fact]
         public void SeachFriendsFindsAccountsByPartOfTheirNameOrLogin()

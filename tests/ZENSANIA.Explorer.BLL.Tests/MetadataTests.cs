@@ -23,7 +23,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return meta;
         }
 
-
         private static Metadata WithTwoTags()
         {
             Metadata meta = NewMeta();
@@ -32,14 +31,12 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return meta;
         }
 
-
         private static string Rows(string id)
         {
             using (DbEntities db = new DbEntities())
                 return string.Join(",", db.Metadatas.Where(m => m.MetaID == id).Select(m => m.Version + " " + m.Status + " " + m.Name + m.Caption))
                     + "|" + string.Join(",", db.MetaVersionTags.Where(t => t.MetaID == id).OrderBy(t => t.Version).Select(t => t.Version + " " + t.Tag));
         }
-
 
         private static string Refusal(string space) => Assert.Throws<BusinessTipException>(() => Metas.SpaceCanDelete(new MetaSpace { SpaceID = space })).Message;
 
@@ -50,7 +47,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return report;
         }
 
-
         private static Report NewReport()
         {
             Report report = new Report { Guid = Id(), Name = "r", Module = true, Metadata = "<m/>", LMTime = Changed };
@@ -59,7 +55,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return report;
         }
 
-
         private static string ReportRows(string id)
         {
             using (DbEntities db = new DbEntities())
@@ -67,13 +62,11 @@ namespace ZENSANIA.Explorer.BLL.Tests
                     + "|" + string.Join(",", db.ACLs.Where(a => a.PObject == id).Select(a => a.Privileger + " " + a.PType + " " + a.PValue)) + "|" + db.ModuleGroups.Count(g => g.ObjectID == id);
         }
 
-
         [Fact]
         public void NewMetaDataStoresVersionOneCheckedOutWithAFirstTag()
         {
             Assert.Equal("1 1 n|1 首次新建元数据", Rows(NewMeta().MetaID));
         }
-
 
         [Fact]
         public void CheckOutRaisesTheVersionAndTagsTheNewVersion()
@@ -83,7 +76,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("2 1 n|1 首次新建元数据,2 t", Rows(meta.MetaID));
         }
 
-
         [Fact]
         public void CheckInChecksInAndReplacesTheLatestTagText()
         {
@@ -91,7 +83,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Metas.CheckIn(meta, "bob", "done");
             Assert.Equal("2 0 n|1 首次新建元数据,2 done", Rows(meta.MetaID));
         }
-
 
         [Fact]
         public void CheckUndoLowersTheVersionAndRemovesTheLatestTag()
@@ -101,7 +92,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("1 0 n|1 首次新建元数据", Rows(meta.MetaID));
         }
 
-
         [Fact]
         public void DeleteMetaDataRemovesTheMetadataAndItsTags()
         {
@@ -109,7 +99,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Metas.DeleteMetaData(meta);
             Assert.Equal("|", Rows(meta.MetaID));
         }
-
 
         [Fact]
         public void SpaceCanDeleteAllowsOnlyASpaceWithoutChildSpacesOrMetadata()
@@ -120,7 +109,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("当前空间包含子元素", Refusal(parent));
             Assert.Equal("当前空间包含元数据", Refusal(full));
         }
-
 
         [Fact]
         public void UpdateEnumObjectReplacesObjectAndItemsAndRenamesTheMetadata()
@@ -133,7 +121,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.StartsWith("1 1 bB|", Rows(id));
         }
 
-
         [Fact]
         public void GetMetadataReturnsTheMetadataByIdOrName()
         {
@@ -142,7 +129,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("<m/>", Reports.GetMetadata(report.Name));
             Assert.Equal("", Reports.GetMetadata(Guid.NewGuid()) + Reports.GetMetadata(Id()));
         }
-
 
         [Fact]
         public void GetMetadataSinceATimeNeedsALaterChange()
@@ -154,7 +140,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("", Reports.GetMetadata(report.Name, Changed));
         }
 
-
         [Fact]
         public void UpdateReportSavesTheReportAsAModuleWithOneAdministratorsAcl()
         {
@@ -165,7 +150,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("s|s 256|Administrators 2 15|1", ReportRows(report.Guid));
         }
 
-
         [Fact]
         public void UpdateReportNotAsModuleRemovesItsModuleAclsAndModuleGroups()
         {
@@ -174,7 +158,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Manage.UpdateReport(report);
             Assert.Equal("r|||0", ReportRows(report.Guid));
         }
-
 
         [Fact]
         public void DeleteReportRemovesTheReportItsModuleModuleGroupsAndAcls()

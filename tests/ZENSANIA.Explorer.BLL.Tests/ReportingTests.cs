@@ -27,12 +27,10 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return "<Report><PageWidth>144pt</PageWidth><PageHeight>72pt</PageHeight>" + head + "<Body><ReportItems>" + items + "</ReportItems></Body></Report>";
         }
 
-
         private static string Text(int top, string text)
         {
             return "Canvas.Left=\"48\" Canvas.Top=\"" + top + "\" Height=\"24\" Width=\"96\" VerticalAlignment=\"Top\" >" + text + "</TextBlock>";
         }
-
 
         private static string Store(string rdl)
         {
@@ -43,12 +41,10 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return name;
         }
 
-
         private static ZENSANIA.Reporting.IReportService Reports()
         {
             return Service<ZENSANIA.Reporting.IReportService>();
         }
-
 
         private static RdlSilverRender Render(int rows)
         {
@@ -60,7 +56,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
                 + "<Rectangle><Width>36pt</Width><Height>12pt</Height><Style><BackgroundColor>#FF0000</BackgroundColor></Style></Rectangle>";
             return new RdlSilverRender { SourceRdl = Rdl(items), DataObject = table };
         }
-
 
         [Fact]
         public void GetXamlRendersTheRowsOfAnSqlConditionAtTheirRdlPositions()
@@ -75,7 +70,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Contains(Text(48, "Bob"), result.Pages[0]);
         }
 
-
         [Fact]
         public void GetXamlRendersWhatAServiceMethodReturnsAndRefusesANonList()
         {
@@ -87,7 +81,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("这个方法没有返回列表对象！", Assert.Throws<Exception>(() => Reports().GetXaml(request, new List<object> { login, "pw" })).Message);
         }
 
-
         [Fact]
         public void GetXamlGivesNoPagesForAnUnknownReportAndANoticePageForNoRows()
         {
@@ -95,7 +88,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             RdlXamlRoot result = Reports().GetXaml(new RdlXamlRoot { Name = Store(Rdl(Rows)), TData = "Account", Condition = "1 = 0" });
             Assert.Contains("未找到报表定义", result.Pages.Single());
         }
-
 
         [Fact]
         public void GetXamlOfAListWritesItsImagesAsTempFilesServedByGetImageAndOldOnesAreCleaned()
@@ -118,7 +110,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.False(File.Exists(old));
         }
 
-
         [Fact]
         public void GetXamlListFlowsRowsOntoASecondPageAndDrawsLinesAndRectangles()
         {
@@ -133,7 +124,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Contains(Text(24, "N4"), pages[1]);
         }
 
-
         [Fact]
         public void GetXamlOfAPageGivesThatPageClampedToTheFirstAndLast()
         {
@@ -143,7 +133,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Contains(Text(24, "N1"), render.GetXaml(0));
             Assert.Equal(second, render.GetXaml(9));
         }
-
 
         [Fact]
         public void GetZipHoldsEachPageAndTheResourceDictionary()
@@ -160,14 +149,12 @@ namespace ZENSANIA.Explorer.BLL.Tests
             }
         }
 
-
         [Fact]
         public void PaddingShrinksATextBoxWithinItsBounds()
         {
             string box = "<Textbox><Value>P</Value><Width>72pt</Width><Height>18pt</Height><Style><PaddingLeft>6pt</PaddingLeft><PaddingRight>6pt</PaddingRight><PaddingTop>3pt</PaddingTop><PaddingBottom>3pt</PaddingBottom></Style></Textbox>";
             Assert.Contains("Canvas.Left=\"8\" Canvas.Top=\"4\" Height=\"16\" Width=\"80\"", new RdlSilverRender { SourceRdl = Rdl(box) }.GetXaml(1));
         }
-
 
         [Fact]
         public void MalformedRdlFillsErrorsAndGivesNoPages()

@@ -33,14 +33,12 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return category;
         }
 
-
         private static Guid Input()
         {
             Guid id = Guid.NewGuid();
             new InputDict { InputID = id.ToString().ToUpper(), Define = "<d/>", LMTime = Changed }.Insert();
             return id;
         }
-
 
         private static string Published(Action action)
         {
@@ -52,7 +50,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             return string.Join(";", messages);
         }
 
-
         private static Job NewJob(string id, int schedules) => new Job { JobID = id, Schedules = Enumerable.Range(0, schedules).Select(i => new JobSchedule { JobID = id }).ToList() };
 
         private static int[] JobRows(string id)
@@ -61,13 +58,11 @@ namespace ZENSANIA.Explorer.BLL.Tests
                 return new[] { db.Jobs.Count(j => j.JobID == id), db.JobSchedules.Count(s => s.JobID == id), db.JobLogs.Count(l => l.JobID == id) };
         }
 
-
         [Fact]
         public void GetReturnsTheStoredSetting()
         {
             Assert.Equal("v", Settings.Get(Category, "k"));
         }
-
 
         [Fact]
         public void GetAppSettingReturnsTheStoredSetting()
@@ -75,13 +70,11 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("v", Settings.GetAppSetting(Category, "k"));
         }
 
-
         [Fact]
         public void CacheGetReturnsTheStoredSetting()
         {
             Assert.Equal("v", Settings.CacheGet(Category, "k"));
         }
-
 
         [Fact]
         public void UnknownSettingAndScriptKeysGiveEmpty()
@@ -89,13 +82,11 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("", Settings.GetAppSetting(Category, "x") + Settings.CacheGet(Category, "x") + Scripts.Get(Category, "x") + Scripts.CacheGet(Category, "x"));
         }
 
-
         [Fact]
         public void GetAppSettingListReturnsTheCategory()
         {
             Assert.Equal(new[] { "b=2", "k=v" }, Settings.GetAppSettingList(Category).Select(s => s.Key + "=" + s.Value).OrderBy(s => s));
         }
-
 
         [Fact]
         public void StatisticsBaseUrlGivesTheLicenceNameUnknownWithoutALicence()
@@ -110,7 +101,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("v", list.Single(s => s.Key == Category).Value);
         }
 
-
         [Fact]
         public void GetInputMetadataReturnsTheDefineById()
         {
@@ -119,7 +109,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("", Inputs.GetInputMetadata(Guid.NewGuid()));
         }
 
-
         [Fact]
         public void GetInputMetadataSinceATimeNeedsALaterChange()
         {
@@ -127,7 +116,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("<d/>", Inputs.GetInputMetadata(id, Changed.AddSeconds(-1)));
             Assert.Equal("", Inputs.GetInputMetadata(id, Changed));
         }
-
 
         [Fact]
         public void LogStoresTheEvent()
@@ -138,7 +126,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("signed in pc1 10.0.0.1", log.Event + " " + log.HostName + " " + log.IpAddress);
         }
 
-
         [Fact]
         public void SubmitStoresTheBugAsNew()
         {
@@ -148,20 +135,17 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("mono||0|1,2,3", bug.Environment + "|" + bug.Author + "|" + bug.BugState + "|" + string.Join(",", bug.Content));
         }
 
-
         [Fact]
         public void GetReturnsTheStoredScript()
         {
             Assert.Equal("print(1)", Scripts.Get(Category, "k"));
         }
 
-
         [Fact]
         public void CacheGetReturnsTheStoredScript()
         {
             Assert.Equal("print(1)", Scripts.CacheGet(Category, "k"));
         }
-
 
         [Fact]
         public void RunLuaScriptReturnsThePrintedLinesWithNilAsNull()
@@ -170,13 +154,11 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal("3" + nl + "a" + nl + "null" + nl, Scripts.RunLuaScript("print(1+2) print('a') print(nil)"));
         }
 
-
         [Fact]
         public void RunCSharpReturnsTheValue()
         {
             Assert.Equal("7", Scripts.RunCSharp("1+2*3"));
         }
-
 
         [Fact]
         public void RunCSharpPrefixesCompileAndRunTimeErrors()
@@ -184,7 +166,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Matches("^编译错误：.*error CS", Scripts.RunCSharp("1 +"));
             Assert.Equal("运行错误：boom", Scripts.RunCSharp("throw new InvalidOperationException(\"boom\");"));
         }
-
 
         [Fact]
         public void UpdateJobReplacesTheJobAndItsSchedulesAndPublishesIt()
@@ -195,7 +176,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(new[] { 1, 1, 0 }, JobRows(id));
         }
 
-
         [Fact]
         public void UpdateJobWithoutSchedulesRollsBack()
         {
@@ -204,7 +184,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Throws<NullReferenceException>(() => Jobs.UpdateJob(new Job { JobID = id }));
             Assert.Equal(new[] { 1, 2, 0 }, JobRows(id));
         }
-
 
         [Fact]
         public void DeleteJobRemovesTheJobSchedulesAndLogsAndPublishesIt()
@@ -215,7 +194,6 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Equal(StartupModule.PrimaryLabel + " " + id, Published(() => Jobs.DeleteJob(new Guid(id))));
             Assert.Equal(new[] { 0, 0, 0 }, JobRows(id));
         }
-
 
         [Fact]
         public void RunPublishesTheJobOnTheRunLabel()
