@@ -63,6 +63,22 @@ namespace ZENSANIA.Data.Access
             }
         }
 
+        /// <summary>
+        /// Runs the work on the shared connection, opened for it when none is open.
+        /// </summary>
+        internal static TResult Use<TResult>(Func<DataAccessor, TResult> work)
+        {
+            DataAccessor accessor = Open();
+            try
+            {
+                return work(accessor);
+            }
+            finally
+            {
+                accessor.Close();
+            }
+        }
+
         internal static DataAccessor Open()
         {
             if (current == null)

@@ -46,34 +46,16 @@ namespace ZENSANIA.Data.Linq
 
         private static IEnumerable<T> ReadRows()
         {
-            foreach (KeyValuePair<long, T> row in Rows(string.Empty))
+            foreach (KeyValuePair<long, T> row in DataAccessor.Use(Rows))
                 yield return row.Value;
         }
 
-        internal static List<KeyValuePair<long, T>> Rows(string condition, params object[] values)
+        /// <summary>
+        /// The table's rows with their row ids.
+        /// </summary>
+        internal static List<KeyValuePair<long, T>> Rows(DataAccessor accessor)
         {
-            DataAccessor accessor = DataAccessor.Open();
-            try
-            {
-                return accessor.Select(typeof(T), condition, values).Select(r => new KeyValuePair<long, T>(r.Key, (T)r.Value)).ToList();
-            }
-            finally
-            {
-                accessor.Close();
-            }
-        }
-
-        internal static void Execute(string sql, params object[] values)
-        {
-            DataAccessor accessor = DataAccessor.Open();
-            try
-            {
-                accessor.Execute(string.Format(sql, typeof(T).Name), values);
-            }
-            finally
-            {
-                accessor.Close();
-            }
+            return accessor.Select(typeof(T), string.Empty).Select(r => new KeyValuePair<long, T>(r.Key, (T)r.Value)).ToList();
         }
     }
 
@@ -98,8 +80,8 @@ namespace ZENSANIA.Data.Linq
         public static void Delete<T>(this DataEntityQuery<T> table, Expression<Func<T, bool>> predicate) where T : DataEntity, new()
         {
             Func<T, bool> match = predicate.Compile();
-            foreach (KeyValuePair<long, T> row in DataEntityQuery<T>.Rows(string.Empty).Where(r => match(r.Value)))
-                DataEntityQuery<T>.Execute("DELETE FROM {0} WHERE rowid = @p0", row.Key);
+            DataAccessor.Use(a => DataEntityQuery<T>.Rows(a).Where(r => match(r.Value))
+                .Sum(row => a.Execute("DELETE FROM " + typeof(T).Name + " WHERE rowid = @p0", row.Key)));
         }
 
         /// <summary>
@@ -111,13 +93,13 @@ namespace ZENSANIA.Data.Linq
             Func<T, T> set = setter.Compile();
             List<Column> columns = EntityTable.Of(typeof(T)).Columns
                 .Where(c => ((MemberInitExpression)setter.Body).Bindings.Any(b => b.Member.Name == c.Name)).ToList();
-            foreach (KeyValuePair<long, T> row in DataEntityQuery<T>.Rows(string.Empty).Where(r => match(r.Value)))
+            DataAccessor.Use(a => DataEntityQuery<T>.Rows(a).Where(r => match(r.Value)).Sum(row =>
             {
                 T changed = set(row.Value);
                 List<object> values = new List<object> { row.Key };
                 string assignments = string.Join(", ", columns.Select(c => EntityTable.Parameter(c.Name + " = ", c.GetValue(changed), values)));
-                DataEntityQuery<T>.Execute("UPDATE {0} SET " + assignments + " WHERE rowid = @p0", values.ToArray());
-            }
+                return a.Execute("UPDATE " + typeof(T).Name + " SET " + assignments + " WHERE rowid = @p0", values.ToArray());
+            }));
         }
 
         public static void Update<T>(this DataEntityQuery<T> table, Expression<Func<T, T>> setter, Expression<Func<T, bool>> predicate) where T : DataEntity, new()

@@ -157,7 +157,7 @@ namespace ZENSANIA.Data.ORM
         {
             List<object> values = new List<object>();
             string parameters = string.Join(", ", Table.Columns.Select(c => EntityTable.Parameter(string.Empty, c.GetValue(this), values)));
-            Run(a => a.Execute(string.Format("INSERT INTO {0} ({1}) VALUES ({2})", Table.Name, string.Join(", ", Table.Columns.Select(c => c.Name)), parameters), values.ToArray()));
+            Access.DataAccessor.Use(a => a.Execute(string.Format("INSERT INTO {0} ({1}) VALUES ({2})", Table.Name, string.Join(", ", Table.Columns.Select(c => c.Name)), parameters), values.ToArray()));
             Exists = true;
         }
 
@@ -166,14 +166,14 @@ namespace ZENSANIA.Data.ORM
             List<object> values = new List<object>();
             string assignments = string.Join(", ", Table.Columns.Select(c => EntityTable.Parameter(c.Name + " = ", c.GetValue(this), values)));
             string condition = Table.Identify(this, values);
-            Run(a => a.Execute(string.Format("UPDATE {0} SET {1} {2}", Table.Name, assignments, condition), values.ToArray()));
+            Access.DataAccessor.Use(a => a.Execute(string.Format("UPDATE {0} SET {1} {2}", Table.Name, assignments, condition), values.ToArray()));
         }
 
         public void Delete()
         {
             List<object> values = new List<object>();
             string condition = Table.Identify(this, values);
-            Run(a => a.Execute(string.Format("DELETE FROM {0} {1}", Table.Name, condition), values.ToArray()));
+            Access.DataAccessor.Use(a => a.Execute(string.Format("DELETE FROM {0} {1}", Table.Name, condition), values.ToArray()));
             Exists = false;
         }
 
@@ -215,22 +215,7 @@ namespace ZENSANIA.Data.ORM
         {
             List<object> values = new List<object>();
             string condition = Table.Identify(this, values);
-            object row = null;
-            Run(a => row = a.Select(GetType(), condition + " LIMIT 1", values.ToArray()).Select(r => r.Value).FirstOrDefault());
-            return row;
-        }
-
-        private void Run(Action<DataAccessor> action)
-        {
-            DataAccessor accessor = Access.DataAccessor.Open();
-            try
-            {
-                action(accessor);
-            }
-            finally
-            {
-                accessor.Close();
-            }
+            return Access.DataAccessor.Use(a => a.Select(GetType(), condition + " LIMIT 1", values.ToArray()).Select(r => r.Value).FirstOrDefault());
         }
     }
 
@@ -248,16 +233,8 @@ namespace ZENSANIA.Data.ORM
                 orderBy.Count == 0 ? string.Empty : "ORDER BY " + string.Join(", ", orderBy),
                 count > 0 ? count : -1, skip);
             IList list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type));
-            DataAccessor accessor = DataAccessor.Open();
-            try
-            {
-                foreach (KeyValuePair<long, object> row in accessor.Select(type, sql))
-                    list.Add(row.Value);
-            }
-            finally
-            {
-                accessor.Close();
-            }
+            foreach (KeyValuePair<long, object> row in DataAccessor.Use(a => a.Select(type, sql)))
+                list.Add(row.Value);
             return list;
         }
     }
