@@ -169,12 +169,14 @@ namespace ZENSANIA.Explorer.BLL.Tests
         }
 
         [Fact]
-        public void SeachFriendsFindsAccountsByPartOfTheirNameOrLogin()
+        public void SeachFriendsFindsAccountsByPartOfTheirNameOrLoginWhileOneHasNoName()
         {
-            string login = Id(), name = Id();
+            string login = Id(), name = Id(), nameless = Id();
+            service.CreateAccount(new Account { LoginID = nameless }, "pw");
             service.CreateAccount(new Account { LoginID = login, Name = name }, "pw");
             Assert.Equal(new[] { login }, service.SeachFriends(name.Substring(1, 30)));
             Assert.Equal(new[] { login }, service.SeachFriends(login.Substring(1, 30)));
+            Assert.Equal(new[] { nameless }, service.SeachFriends(nameless.Substring(1, 30)));
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the ZENSANIA LINQ layer: a table is an IQueryable over its current rows, so queries
 // (nested ones inside predicates too) run over real data; Delete and Update change the matching rows.
+// As in SQL, a string method called on NULL is not true there (one giving a string gives NULL).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,7 +39,7 @@ namespace ZENSANIA.Data.Linq
     /// <summary>
     /// The rows of an entity's table, read when the query runs.
     /// </summary>
-    public class DataEntityQuery<T> : EnumerableQuery<T> where T : DataEntity, new()
+    public class DataEntityQuery<T> : RowQuery<T> where T : DataEntity, new()
     {
         public DataEntityQuery() : base(ReadRows())
         {
@@ -56,6 +57,64 @@ namespace ZENSANIA.Data.Linq
         internal static List<KeyValuePair<long, T>> Rows(DataAccessor accessor)
         {
             return accessor.Select(typeof(T), string.Empty).Select(r => new KeyValuePair<long, T>(r.Key, (T)r.Value)).ToList();
+        }
+    }
+
+    /// <summary>
+    /// A query over rows, read as SQL reads it; the queries built on it are too.
+    /// </summary>
+    public class RowQuery<T> : EnumerableQuery<T>, IQueryProvider
+    {
+        public RowQuery(IEnumerable<T> rows) : base(rows)
+        {
+        }
+
+        public RowQuery(Expression expression) : base(NullColumns.Rewrite(expression))
+        {
+        }
+
+        private static IQueryProvider Plain
+        {
+            get { return new EnumerableQuery<T>(Enumerable.Empty<T>()); }
+        }
+
+        IQueryable<TElement> IQueryProvider.CreateQuery<TElement>(Expression expression)
+        {
+            return new RowQuery<TElement>(expression);
+        }
+
+        IQueryable IQueryProvider.CreateQuery(Expression expression)
+        {
+            return Plain.CreateQuery(NullColumns.Rewrite(expression));
+        }
+
+        TResult IQueryProvider.Execute<TResult>(Expression expression)
+        {
+            return Plain.Execute<TResult>(NullColumns.Rewrite(expression));
+        }
+
+        object IQueryProvider.Execute(Expression expression)
+        {
+            return Plain.Execute(NullColumns.Rewrite(expression));
+        }
+    }
+
+    /// <summary>
+    /// Guards each string method called in a query: on NULL it gives false, or NULL where it gives a string.
+    /// </summary>
+    internal class NullColumns : ExpressionVisitor
+    {
+        public static Expression Rewrite(Expression expression)
+        {
+            return new NullColumns().Visit(expression);
+        }
+
+        protected override Expression VisitMethodCall(MethodCallExpression node)
+        {
+            node = (MethodCallExpression)base.VisitMethodCall(node);
+            if (node.Object == null || node.Object.Type != typeof(string) || (node.Type != typeof(bool) && node.Type != typeof(string)))
+                return node;
+            return Expression.Condition(Expression.Equal(node.Object, Expression.Constant(null, typeof(string))), Expression.Default(node.Type), node);
         }
     }
 
@@ -79,7 +138,7 @@ namespace ZENSANIA.Data.Linq
         /// </summary>
         public static void Delete<T>(this DataEntityQuery<T> table, Expression<Func<T, bool>> predicate) where T : DataEntity, new()
         {
-            Func<T, bool> match = predicate.Compile();
+            Func<T, bool> match = ((Expression<Func<T, bool>>)NullColumns.Rewrite(predicate)).Compile();
             DataAccessor.Use(a => DataEntityQuery<T>.Rows(a).Where(r => match(r.Value))
                 .Sum(row => a.Execute("DELETE FROM " + typeof(T).Name + " WHERE rowid = @p0", row.Key)));
         }
@@ -89,7 +148,7 @@ namespace ZENSANIA.Data.Linq
         /// </summary>
         public static void Update<T>(this DataEntityQuery<T> table, Expression<Func<T, bool>> predicate, Expression<Func<T, T>> setter) where T : DataEntity, new()
         {
-            Func<T, bool> match = predicate.Compile();
+            Func<T, bool> match = ((Expression<Func<T, bool>>)NullColumns.Rewrite(predicate)).Compile();
             Func<T, T> set = setter.Compile();
             List<Column> columns = EntityTable.Of(typeof(T)).Columns
                 .Where(c => ((MemberInitExpression)setter.Body).Bindings.Any(b => b.Member.Name == c.Name)).ToList();
