@@ -73,10 +73,7 @@ namespace ZENSANIA.Data.Linq
         {
         }
 
-        private static IQueryProvider Plain
-        {
-            get { return new EnumerableQuery<T>(Enumerable.Empty<T>()); }
-        }
+        private static readonly IQueryProvider Plain = new EnumerableQuery<T>(Enumerable.Empty<T>());
 
         IQueryable<TElement> IQueryProvider.CreateQuery<TElement>(Expression expression)
         {
@@ -104,9 +101,19 @@ namespace ZENSANIA.Data.Linq
     /// </summary>
     internal class NullColumns : ExpressionVisitor
     {
+        private static readonly ConstantExpression Null = Expression.Constant(null, typeof(string));
+
         public static Expression Rewrite(Expression expression)
         {
             return new NullColumns().Visit(expression);
+        }
+
+        /// <summary>
+        /// Leaves a guard as it is: the query it comes from was rewritten when it was built.
+        /// </summary>
+        protected override Expression VisitConditional(ConditionalExpression node)
+        {
+            return node.Test is BinaryExpression && ((BinaryExpression)node.Test).Right == Null ? node : base.VisitConditional(node);
         }
 
         protected override Expression VisitMethodCall(MethodCallExpression node)
@@ -114,7 +121,7 @@ namespace ZENSANIA.Data.Linq
             node = (MethodCallExpression)base.VisitMethodCall(node);
             if (node.Object == null || node.Object.Type != typeof(string) || (node.Type != typeof(bool) && node.Type != typeof(string)))
                 return node;
-            return Expression.Condition(Expression.Equal(node.Object, Expression.Constant(null, typeof(string))), Expression.Default(node.Type), node);
+            return Expression.Condition(Expression.Equal(node.Object, Null), Expression.Default(node.Type), node);
         }
     }
 
