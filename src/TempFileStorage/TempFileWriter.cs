@@ -170,8 +170,13 @@ namespace TempFileStorage
             [MethodImpl(MethodImplOptions.NoInlining)]
             public void SetDirectory(string directory)
             {
-                this.directory = directory;
-                this.timer = new System.Threading.Timer(this.RemoveExpiredFiles, null, 0, 600000);
+                lock (TempFileWriter.TempFileCleaner.syncRoot)
+                {
+                    if (this.timer != null)
+                        return;
+                    this.directory = directory;
+                    this.timer = new System.Threading.Timer(this.RemoveExpiredFiles, null, 0, 600000);
+                }
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]

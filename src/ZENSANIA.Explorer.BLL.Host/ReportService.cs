@@ -45,21 +45,16 @@ namespace ZENSANIA.Reporting
                 result.PageCount = render.PageCount;
                 result.PageHeight = render.PageHeight;
                 result.PageWidth = render.PageWidth;
-
-                if (reportData.Count < 1)
-                {
-                    StringBuilder xaml = new StringBuilder();
-                    xaml.Append("<Canvas  Width=\"210\" Height=\"297\"  Background=\"White\">");
-                    xaml.Append("<TextBlock Canvas.Left=\"20\" Canvas.Top=\"20\" FontSize=\"30\" Text=\"未找到报表定义，请通过报表设计器进行创建！\"></TextBlock>");
-                    xaml.Append("</Canvas >");
-
-                    result.Pages = new List<string>();
-                    result.Pages.Add(xaml.ToString());
-                }
             }
             else
             {
+                StringBuilder xaml = new StringBuilder();
+                xaml.Append("<Canvas  Width=\"210\" Height=\"297\"  Background=\"White\">");
+                xaml.Append("<TextBlock Canvas.Left=\"20\" Canvas.Top=\"20\" FontSize=\"30\" Text=\"未找到报表定义，请通过报表设计器进行创建！\"></TextBlock>");
+                xaml.Append("</Canvas >");
+
                 result.Pages = new List<string>();
+                result.Pages.Add(xaml.ToString());
             }
 
             return result;
@@ -77,6 +72,8 @@ namespace ZENSANIA.Reporting
             args.CopyTo(paras);
             Type t = Type.GetType(request.TService);
             object serviceObject = ServiceContainer.GetService(t);
+            if (!t.IsInterface || !Attribute.IsDefined(serviceObject.GetType(), typeof(ServiceBindAttribute)))
+                throw new Exception("这不是一个服务接口！");
             object o = t.InvokeMember(request.Method,
                     BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance,
                     null, serviceObject, paras);
@@ -87,7 +84,6 @@ namespace ZENSANIA.Reporting
 
             List<IDataEntity> datas = new List<IDataEntity>();
             IEnumerator enumertor = enumerable.GetEnumerator();
-            enumertor.Reset();
             while (enumertor.MoveNext())
             {
                 datas.Add(enumertor.Current as IDataEntity);

@@ -79,14 +79,17 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Contains(Text(24, "Cid"), Reports().GetXaml(request, new List<object> { role }).Pages.Single());
             request.Method = "VerifyPassword";
             Assert.Equal("这个方法没有返回列表对象！", Assert.Throws<Exception>(() => Reports().GetXaml(request, new List<object> { login, "pw" })).Message);
+            request.TService = "ZENSANIA.Explorer.BLL.IMakeCertParameters, ZENSANIA.Explorer.BLL";
+            request.Method = "get_CertFileName";
+            Assert.Equal("这不是一个服务接口！", Assert.Throws<Exception>(() => Reports().GetXaml(request, new List<object>())).Message);
         }
 
         [Fact]
-        public void GetXamlGivesNoPagesForAnUnknownReportAndANoticePageForNoRows()
+        public void GetXamlGivesANoticePageForAnUnknownReportAndAPageWithoutRowsForNoRows()
         {
-            Assert.Empty(Reports().GetXaml(new RdlXamlRoot { Name = Id(), TData = "Account", Condition = "1 = 0" }).Pages);
+            Assert.Contains("未找到报表定义", Reports().GetXaml(new RdlXamlRoot { Name = Id(), TData = "Account", Condition = "1 = 0" }).Pages.Single());
             RdlXamlRoot result = Reports().GetXaml(new RdlXamlRoot { Name = Store(Rdl(Rows)), TData = "Account", Condition = "1 = 0" });
-            Assert.Contains("未找到报表定义", result.Pages.Single());
+            Assert.DoesNotContain("TextBlock", result.Pages.Single());
         }
 
         [Fact]
@@ -122,6 +125,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Assert.Contains("<Line X1=\"0\" Y1=\"88\" X2=\"192\" Y2=\"88\" StrokeThickness=\"1\" Stroke=\"#000000\" />", pages[0]);
             Assert.Contains("<Rectangle Canvas.Left=\"0\" Canvas.Top=\"0\" Height=\"16\" Width=\"48\">\n<Rectangle.Fill>\n    <SolidColorBrush Color=\"#FF0000\" />", pages[0].Replace("\r", ""));
             Assert.Contains(Text(24, "N4"), pages[1]);
+            Assert.Contains(Text(24, "Eve"), new RdlSilverRender { SourceRdl = Rdl(Rows), DataObject = new[] { new Account { Name = "Eve" } }.Select(a => a) }.GetXaml(1));
         }
 
         [Fact]
@@ -157,13 +161,23 @@ namespace ZENSANIA.Explorer.BLL.Tests
         }
 
         [Fact]
-        public void MalformedRdlFillsErrorsAndGivesNoPages()
+        public void TextIsEscapedAndAMiddleAlignedTextBoxIsCentred()
+        {
+            string box = "<Textbox><Value>=Fields!Name.Value</Value><Style><VerticalAlign>Middle</VerticalAlign></Style></Textbox>";
+            Assert.Contains("VerticalAlignment=\"Center\" >A&amp;B</TextBlock>", new RdlSilverRender { SourceRdl = Rdl(box), DataObject = new List<Account> { new Account { Name = "A&B" } } }.GetXaml(1));
+        }
+
+        [Fact]
+        public void MalformedOrNonReportRdlFillsErrorsAndGivesNoPages()
         {
             RdlSilverRender render = new RdlSilverRender { SourceRdl = "not xml" };
             Assert.Null(render.GetXamlList());
             Assert.StartsWith("RDL declaration is not valid", render.Errors.First());
             Assert.Null(render.GetXaml(1));
             Assert.Null(render.GetZip());
+            render = new RdlSilverRender { SourceRdl = "<Other/>" };
+            Assert.Null(render.GetXamlList());
+            Assert.StartsWith("The definition is not an RDL report", render.Errors.Single());
         }
     }
 }

@@ -385,7 +385,7 @@ namespace ZENSANIA.Reporting
             }
             catch (Exception e)
             {
-                SetError(8, string.Format("Unable to build the report pages, an error occured {0} ", e.Message));
+                SetError(8, "Unable to build the report pages, an error occured {0} ", e.Message);
             }
 
             if (rpt.ErrorMaxSeverity > 0)
@@ -416,11 +416,10 @@ namespace ZENSANIA.Reporting
             if (DataObject is System.Collections.IEnumerable)
             {
                 var en = (DataObject as System.Collections.IEnumerable).GetEnumerator();
-                en.Reset();
                 if (en.MoveNext() && (en.Current is ZENSANIA.Data.ORM.IDataEntity))
                 {
                     var list = new List<ZENSANIA.Data.ORM.IDataEntity>();
-                    en.Reset();
+                    en = (DataObject as System.Collections.IEnumerable).GetEnumerator();
                     while (en.MoveNext())
                     {
                         if (en.Current is ZENSANIA.Data.ORM.IDataEntity)
@@ -456,7 +455,7 @@ namespace ZENSANIA.Reporting
             string msg;
             try
             {
-                Logger.Error(string.Format(@"An error occured while trying to parse the definition for the RDL.  <br>Error message: {0}", format));
+                Logger.Error(string.Format(@"An error occured while trying to parse the definition for the RDL.  <br>Error message: {0}", string.Format(format, args)));
             }
             catch // Just in case something goes wrong in the logging
             {
@@ -495,7 +494,6 @@ namespace ZENSANIA.Reporting
                 {
                     // intentional dissolve of exception
                 }
-                return;
             }
 
             foreach (string s in msgs)
@@ -833,14 +831,14 @@ namespace ZENSANIA.Reporting
                     xb.Append(@" FontWeight=""Light""");
                     break;
                 case FontWeightEnum.Bold:
-                case FontWeightEnum.W500:
+                case FontWeightEnum.W700:
                     xb.Append(@" FontWeight=""Bold""");
                     break;
                 case FontWeightEnum.Bolder:
                     xb.Append(@" FontWeight=""ExtraBold""");
                     break;
+                case FontWeightEnum.W500:
                 case FontWeightEnum.W600:
-                case FontWeightEnum.W700:
                     xb.Append(@" FontWeight=""SemiBold""");
                     break;
                 case FontWeightEnum.W800:
@@ -867,7 +865,7 @@ namespace ZENSANIA.Reporting
                     xb.Append(@" VerticalAlignment=""Bottom""");
                     break;
                 case VerticalAlignEnum.Middle:
-                    xb.Append(@" VerticalAlignment=""Middle""");
+                    xb.Append(@" VerticalAlignment=""Center""");
                     break;
                 case VerticalAlignEnum.Top:
                     xb.Append(@" VerticalAlignment=""Top""");
@@ -875,7 +873,7 @@ namespace ZENSANIA.Reporting
             }
             xb.Append(@" >");
 
-            xb.Append(TextUtilities.TagStripper.StripTags(pt.Text));
+            xb.Append(System.Security.SecurityElement.Escape(TextUtilities.TagStripper.StripTags(pt.Text)));
             xb.Append(@"</TextBlock>");
         }
 
@@ -1097,13 +1095,13 @@ namespace ZENSANIA.Reporting
                 // vertical lines
                 if (GetX1() == GetX2() && other.GetX1() == other.GetX2())
                 {
-                    return GetX1() + 1 == other.GetX1() && GetY1() == other.GetY1() && GetY2() == other.GetY2();
+                    return Math.Abs(GetX1() - other.GetX1()) == 1 && GetY1() == other.GetY1() && GetY2() == other.GetY2();
                 }
 
                 // horizontal lines
                 if (GetY1() == GetY2() && other.GetY1() == other.GetY2())
                 {
-                    return GetY1() + 1 == other.GetY1() && GetX1() == other.GetX1() && GetX2() == other.GetX2();
+                    return Math.Abs(GetY1() - other.GetY1()) == 1 && GetX1() == other.GetX1() && GetX2() == other.GetX2();
                 }
 
                 return false;
