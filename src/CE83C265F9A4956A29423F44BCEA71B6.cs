@@ -52,7 +52,8 @@ namespace DataTableConversion
             for (int i = 0; i < dataEntity.GetColumns().Count; i++)
             {
                 Column col = dataEntity.GetColumns()[i];
-                dr[i] = col.Property.GetValue(dataEntity, null);
+                if (col.Property != null)
+                    dr[i] = col.Property.GetValue(dataEntity, null) ?? DBNull.Value;
             }
             return dr;
         }
@@ -65,7 +66,7 @@ namespace DataTableConversion
             {
                 if (col.Property != null)
                 {
-                    type = col.Property.PropertyType;
+                    type = Nullable.GetUnderlyingType(col.Property.PropertyType) ?? col.Property.PropertyType;
                 }
                 else
                 {

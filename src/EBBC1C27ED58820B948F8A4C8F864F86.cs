@@ -34,7 +34,7 @@ namespace PasswordHashing
 			{
 				throw new ArgumentNullException(StringTable.uuDB2i5uIM(6462), StringTable.uuDB2i5uIM(6482));
 			}
-			byte[] bts = Encoding.ASCII.GetBytes(password);
+			byte[] bts = Encoding.UTF8.GetBytes(password);
 			bts = Hash.Compute(bts, SHA256Length);
 			using (RandomNumberGenerator rnd = RandomNumberGenerator.Create())
 			{
@@ -66,7 +66,7 @@ namespace PasswordHashing
 			{
 				throw new ArgumentException(StringTable.uuDB2i5uIM(6578), StringTable.uuDB2i5uIM(6624));
 			}
-			byte[] bts = Encoding.ASCII.GetBytes(password);
+			byte[] bts = Encoding.UTF8.GetBytes(password);
 			bts = Hash.Compute(bts, SHA256Length);
 			byte[] key = new byte[SHA256Length];
 			Buffer.BlockCopy(cipher, SHA256Length, key, 0, SHA256Length);

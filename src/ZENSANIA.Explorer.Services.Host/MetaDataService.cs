@@ -60,7 +60,7 @@ namespace ZENSANIA.Explorer.BLL
                     meta.Status = 0;
                     meta.LoginID = string.Empty;
                     var metaTag = db.MetaVersionTags.Where(p => p.MetaID == meta.MetaID).OrderByDescending(p => p.Version).FirstOrDefault();
-                    db.Metadatas.Update(p => new Metadata { Version = meta.Version, LoginID = LoginID, Status = meta.Status }, p => p.MetaID == meta.MetaID);
+                    db.Metadatas.Update(p => new Metadata { Version = meta.Version, LoginID = meta.LoginID, Status = meta.Status }, p => p.MetaID == meta.MetaID);
                     db.MetaVersionTags.Update(p => new MetaVersionTag { LMtime = ZENSANIA.Environment.NowTime, Tag = Tags }, p => p.ID == metaTag.ID);
                     tran.Commit();
                 }
@@ -98,7 +98,7 @@ namespace ZENSANIA.Explorer.BLL
                     meta.Status = 0;
                     meta.LoginID = string.Empty;
                     MetaVersionTag metaTag = db.MetaVersionTags.Where(p => p.MetaID == meta.MetaID).OrderByDescending(p => p.Version).Select(p => new MetaVersionTag { ID = p.ID }).FirstOrDefault();
-                    db.Metadatas.Update(p => new Metadata { Version = meta.Version - 1, LoginID = LoginID, Status = meta.Status }, p => p.MetaID == meta.MetaID);
+                    db.Metadatas.Update(p => new Metadata { Version = meta.Version - 1, LoginID = meta.LoginID, Status = meta.Status }, p => p.MetaID == meta.MetaID);
                     db.MetaVersionTags.Delete(p => p.ID == metaTag.ID);
                     tran.Commit();
                 }

@@ -111,13 +111,14 @@ namespace ZENSANIA.Explorer.BLL.Tests
         }
 
         [Fact]
-        public void DemandWithPrivilegesTestsAllTheirBits()
+        public void DemandWithPrivilegesTestsAllTheirBitsAndAUserWithoutAclHasNone()
         {
             Guid module = Guid.NewGuid();
             string user = Id();
             Acl(user, 1, module.ToString().ToUpper(), 5);
             Assert.True(Service<IACLService>().Demand(module, user, 4));
             Assert.False(Service<IACLService>().Demand(module, user, 6));
+            Assert.False(Service<IACLService>().Demand(module, Id(), 4));
         }
 
         [Fact]

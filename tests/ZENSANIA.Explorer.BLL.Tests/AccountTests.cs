@@ -65,12 +65,14 @@ namespace ZENSANIA.Explorer.BLL.Tests
         }
 
         [Fact]
-        public void VerifyPasswordTellsRightFromWrongAndRefusesUnknownLogins()
+        public void VerifyPasswordTellsRightFromWrongNonAsciiIncludedAndRefusesUnknownLogins()
         {
-            string login = Id(), unknown = Id();
+            string login = Id(), other = Id(), unknown = Id();
             Save(login, "secret", Id());
             Assert.True(service.VerifyPassword(login, "secret"));
             Assert.False(service.VerifyPassword(login, "Secret"));
+            Save(other, "密码", Id());
+            Assert.False(service.VerifyPassword(other, "口令"));
             Assert.Equal("“" + unknown + "”登录账号不存在", Assert.Throws<SecurityException>(() => service.VerifyPassword(unknown, "secret")).Message);
         }
 

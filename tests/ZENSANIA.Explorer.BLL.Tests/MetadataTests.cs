@@ -34,7 +34,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
         private static string Rows(string id)
         {
             using (DbEntities db = new DbEntities())
-                return string.Join(",", db.Metadatas.Where(m => m.MetaID == id).Select(m => m.Version + " " + m.Status + " " + m.Name + m.Caption))
+                return string.Join(",", db.Metadatas.Where(m => m.MetaID == id).Select(m => m.Version + " " + m.Status + " " + m.Name + m.Caption + "@" + m.LoginID))
                     + "|" + string.Join(",", db.MetaVersionTags.Where(t => t.MetaID == id).OrderBy(t => t.Version).Select(t => t.Version + " " + t.Tag));
         }
 
@@ -65,7 +65,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
         [Fact]
         public void NewMetaDataStoresVersionOneCheckedOutWithAFirstTag()
         {
-            Assert.Equal("1 1 n|1 首次新建元数据", Rows(NewMeta().MetaID));
+            Assert.Equal("1 1 n@alice|1 首次新建元数据", Rows(NewMeta().MetaID));
         }
 
         [Fact]
@@ -73,23 +73,23 @@ namespace ZENSANIA.Explorer.BLL.Tests
         {
             Metadata meta = NewMeta();
             Metas.CheckOut(meta, "bob", "t");
-            Assert.Equal("2 1 n|1 首次新建元数据,2 t", Rows(meta.MetaID));
+            Assert.Equal("2 1 n@bob|1 首次新建元数据,2 t", Rows(meta.MetaID));
         }
 
         [Fact]
-        public void CheckInChecksInAndReplacesTheLatestTagText()
+        public void CheckInChecksInReleasesTheOwnerAndReplacesTheLatestTagText()
         {
             Metadata meta = WithTwoTags();
             Metas.CheckIn(meta, "bob", "done");
-            Assert.Equal("2 0 n|1 首次新建元数据,2 done", Rows(meta.MetaID));
+            Assert.Equal("2 0 n@|1 首次新建元数据,2 done", Rows(meta.MetaID));
         }
 
         [Fact]
-        public void CheckUndoLowersTheVersionAndRemovesTheLatestTag()
+        public void CheckUndoLowersTheVersionReleasesTheOwnerAndRemovesTheLatestTag()
         {
             Metadata meta = WithTwoTags();
             Metas.CheckUndo(meta, "bob");
-            Assert.Equal("1 0 n|1 首次新建元数据", Rows(meta.MetaID));
+            Assert.Equal("1 0 n@|1 首次新建元数据", Rows(meta.MetaID));
         }
 
         [Fact]
@@ -118,7 +118,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             Metas.UpdateEnumObject(new EnumObject { MetaID = id, Name = "b", Caption = "B", Items = new[] { new EnumSubItem() }.ToList() }, "bob");
             using (DbEntities db = new DbEntities())
                 Assert.Equal("b B 1", db.EnumObjects.Where(e => e.MetaID == id).Select(e => e.Name + " " + e.Caption).Single() + " " + db.EnumSubItems.Count(i => i.MetaID == id));
-            Assert.StartsWith("1 1 bB|", Rows(id));
+            Assert.StartsWith("1 1 bB@alice|", Rows(id));
         }
 
         [Fact]

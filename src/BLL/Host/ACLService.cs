@@ -44,7 +44,7 @@ namespace ZENSANIA.Explorer.BLL
             using (DbEntities db = new DbEntities())
             {
                 return db.ACLs.Where(p => (p.Privileger == loginID || db.AccountGroupings.Where(s => s.LoginID == loginID).Select(r => r.RoleName).Contains(p.Privileger))
-                    && p.PObject == module.ToString().ToUpper()).Max(p => p.PValue);
+                    && p.PObject == module.ToString().ToUpper()).Max(p => (int?)p.PValue) ?? 0;
             }
         }
         [SecurityMethod]

@@ -47,6 +47,7 @@ namespace ZENSANIA.Explorer.BLL
                     ModuleGroup module = new ModuleGroup();
                     module.GroupID = dataEntity.ID;
                     module.ObjectID = moduleID;
+                    module.DataAccessor = c;
                     module.Insert();
                 }
             }, group, modules);
