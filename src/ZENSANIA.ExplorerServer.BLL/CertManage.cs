@@ -12,6 +12,7 @@ using System.Threading;
 using System.IO;
 using System.Linq.Expressions;
 using ZENSANIA.Explorer.Entities;
+using ZENSANIA.Explorer.BLL.Contracts;
 
 namespace ZENSANIA.Explorer.BLL
 {
@@ -39,10 +40,11 @@ namespace ZENSANIA.Explorer.BLL
 
         public Guid Apply(string loginID, string passWord, string friendName, int limitTime)
         {
+            VerifyPassword(loginID, passWord);
             List<Certificate> certificates = this.GetCertificateList(loginID);
             if (certificates.Count > 0)
             {
-                Certificate c = certificates[0];
+                Certificate c = certificates[certificates.Count - 1];
                 if (c.CertState == 1)
                     throw new Exception("您已申请过证书,请先到后台获得审批后再申请!");
                 else if(c.CertState ==2 && c.EndTime > DateTime.Now)
@@ -99,6 +101,10 @@ namespace ZENSANIA.Explorer.BLL
                 throw new Exception("证书已被吊销!");
             if (cert.CertState == 3)
                 throw new Exception("证书已更新!");
+            if (cert.CertState == 1)
+                throw new Exception("证书未通过审核!");
+            if (cert.EndTime <= DateTime.Now)
+                throw new Exception("证书已过期!");
 
             return cert.CertInfo + "\n" + cert.PrivateKey;
         }
@@ -117,6 +123,7 @@ namespace ZENSANIA.Explorer.BLL
                 throw new Exception("原始证书不存在!");
             if (c.LoginID != loginID)
                 throw new Exception("只有申请人才能更新证书!");
+            VerifyPassword(loginID, passWord);
             if (c.CertState == 1)
                 throw new Exception("只有已通过证书审核的才能更新证书!");
             if (c.CertState == 3)
@@ -127,6 +134,8 @@ namespace ZENSANIA.Explorer.BLL
             DateTime endDate = DateTime.Now.AddDays(timeSpan.TotalDays);
             RSAParameters privateKey;
             X509Certificate2 c2 = CreateX509Cert(c.Name, c.Name, DateTime.Now, endDate, 0, out privateKey);
+            c.CertState = 3;
+            c.Update();
             c.Guid = Guid.NewGuid().ToString();
             c.StartTime = DateTime.Now;
             c.EndTime = endDate;
@@ -144,7 +153,7 @@ namespace ZENSANIA.Explorer.BLL
             List<Certificate> certificates = this.GetCertificateList(loginID);
             if (certificates.Count == 0)
                 throw new Exception("没有申请证书!");
-            Certificate c = certificates[0];
+            Certificate c = certificates[certificates.Count - 1];
             if (c.CertState == 1)
                 throw new Exception("证书未通过审核!");
             else if (c.CertState == 3)
@@ -164,6 +173,7 @@ namespace ZENSANIA.Explorer.BLL
                 throw new Exception("没有这个证书!");
             if (c.LoginID != loginID)
                 throw new Exception("只有申请人才能吊销证书!");
+            VerifyPassword(loginID, passWord);
             if (c.CertState == 4)
                 throw new Exception("证书已被吊销!");
             if (c.CertState == 3)
@@ -172,6 +182,18 @@ namespace ZENSANIA.Explorer.BLL
             c.Update();
         }
         #endregion
+
+        /// <summary>
+        /// 验证申请人的密码
+        /// </summary>
+        /// <param name="loginID"></param>
+        /// <param name="passWord"></param>
+        private static void VerifyPassword(string loginID, string passWord)
+        {
+            IAccountService accounts = (IAccountService)ZENSANIA.Services.ServiceContainer.GetService(typeof(IAccountService));
+            if (!accounts.VerifyPassword(loginID, passWord))
+                throw new Exception("密码错误!");
+        }
 
         #region ICertificateService 成员
 
@@ -227,16 +249,13 @@ namespace ZENSANIA.Explorer.BLL
                 string makeCert = Path.Combine(makeCertPath, "makecert.exe");
                 string filePath = Path.Combine(savePath, fileName);
 
-                if (File.Exists(filePath))
-                {
-                    File.Delete(filePath); //如果存在则删除 
-                }
                 StringBuilder sbmc = new StringBuilder();
                 sbmc.AppendFormat(" -n \"{0}\" ", EscapeArgument(subject));
                 if (serialNumber > 0)
                 {
                     sbmc.AppendFormat(" -# {0} ", serialNumber);
                 }
+                sbmc.Append(" -len 2048");
                 sbmc.AppendFormat(" -e \"{0}\"", beginDate.ToString("MM/dd/yyyy"));
                 sbmc.AppendFormat(" -m \"{0}\"", endDate.ToString("MM/dd/yyyy"));
                 sbmc.AppendFormat(" \"{0}\"", filePath);
@@ -244,6 +263,10 @@ namespace ZENSANIA.Explorer.BLL
                 Monitor.Enter(locker);
                 try
                 {
+                    if (File.Exists(filePath))
+                    {
+                        File.Delete(filePath); //如果存在则删除 
+                    }
                     Process proc = Process.Start(makeCert, sbmc.ToString());
                     proc.WaitForExit();
 
@@ -266,10 +289,6 @@ namespace ZENSANIA.Explorer.BLL
                 string makeCert = Path.Combine(makeCertPath, "makecert.exe");
                 string certPath =Path.Combine(savePath , fileName);
 
-                if (File.Exists(certPath))
-                {
-                    File.Delete(certPath);
-                }
                 if (!Directory.Exists(savePath))
                 {
                     Directory.CreateDirectory(savePath);
@@ -280,6 +299,7 @@ namespace ZENSANIA.Explorer.BLL
                 {
                     sbmc.AppendFormat(" -# {0} ", serialNumber);
                 }
+                sbmc.Append(" -a sha256 -len 2048 ");
                 sbmc.AppendFormat(" -e \"{0}\" ", beginDate.ToString("MM/dd/yyyy"));
                 sbmc.AppendFormat(" -m \"{0}\" ", endDate.ToString("MM/dd/yyyy"));
                 sbmc.AppendFormat(" \"{0}\" ", certPath);
@@ -287,6 +307,10 @@ namespace ZENSANIA.Explorer.BLL
                 Monitor.Enter(locker);
                 try
                 {
+                    if (File.Exists(certPath))
+                    {
+                        File.Delete(certPath);
+                    }
                     Process proc = Process.Start(makeCert, sbmc.ToString());
                     proc.WaitForExit();
 
@@ -294,7 +318,7 @@ namespace ZENSANIA.Explorer.BLL
                     X509Certificate2 c2 = new X509Certificate2(c);
                     RSACryptoServiceProvider rsa2048 = (RSACryptoServiceProvider)c2.PublicKey.Key;
                     RSAParameters publicKey = rsa2048.ExportParameters(false);
-                    if (publicKey.Modulus.Length != 128)
+                    if (publicKey.Modulus.Length != 256)
                     {
                         throw new Exception("无法找到匹配的公钥!");
                     }
@@ -330,15 +354,22 @@ namespace ZENSANIA.Explorer.BLL
                             i++;
                         }
                     }
+                    if (j != k.Length)
+                    {
+                        throw new Exception("无法找到匹配的公钥!");
+                    }
 
                     //用新生成的密钥替换证书中的公钥模数
-                    rsa2048 = new RSACryptoServiceProvider();
+                    rsa2048 = new RSACryptoServiceProvider(2048);
                     publicKey = rsa2048.ExportParameters(false);
                     privateKey = rsa2048.ExportParameters(true);
-                    for (j = 0; j < 128; j++)
+                    for (j = 0; j < 256; j++)
                     {
                         c[p + j] = publicKey.Modulus[j];
                     }
+                    //用新生成的密钥重新签名证书内容,签名是证书的最后256个字节
+                    byte[] signature = rsa2048.SignData(c, 4, 4 + ((c[6] << 8) | c[7]), "SHA256");
+                    Buffer.BlockCopy(signature, 0, c, c.Length - signature.Length, signature.Length);
                     c2 = new X509Certificate2(c);
                     if (friendlyName != null)
                     {

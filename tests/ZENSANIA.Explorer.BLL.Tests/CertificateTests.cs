@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ZENSANIA.Data.Linq;
+using ZENSANIA.Explorer.BLL.Contracts;
 using ZENSANIA.Explorer.Entities;
 using Xunit;
 using static ZENSANIA.Explorer.BLL.Tests.Fixture;
@@ -16,6 +17,13 @@ namespace ZENSANIA.Explorer.BLL.Tests
         private static ICertificateService Certs()
         {
             return Service<ICertificateService>();
+        }
+
+        private static string Applicant()
+        {
+            string login = Id();
+            Service<IAccountService>().UpdateAccount(new Account { LoginID = login }, "pw", new List<string>(), new List<ACL>());
+            return login;
         }
 
         private static Guid Plant(string login, int state, int endDays, int startDays = 0)
@@ -50,30 +58,36 @@ namespace ZENSANIA.Explorer.BLL.Tests
         private static void AssertCarriesItsKey(Certificate c)
         {
             X509Certificate2 x509 = new X509Certificate2(Convert.FromBase64String(c.CertInfo));
+            Assert.Equal(2048, x509.PublicKey.Key.KeySize);
+            Assert.True(new Mono.Security.X509.X509Certificate(x509.RawData).IsSelfSigned);
             Assert.Equal(Convert.FromBase64String(c.PrivateKey.Split('|')[5]), ((RSACryptoServiceProvider)x509.PublicKey.Key).ExportParameters(false).Modulus);
         }
 
         [Fact]
         public void ApplyStoresACertificateWithTheNewKeyAndRefusesASecondWhileOneIsValidOrPending()
         {
-            string login = Id(), pending = Id();
+            string login = Applicant(), pending = Applicant();
+            Fails("密码错误!", () => Certs().Apply(login, "wrong", null, 0));
             Certificate c = Row(Certs().Apply(login, "pw", null, 0));
             Assert.Equal(login, c.LoginID);
             Assert.Equal(2, c.CertState);
             Assert.Equal(DateTime.Now.AddYears(1).Date, c.EndTime.Date);
             AssertCarriesItsKey(c);
             Fails(login + "在证书有效期内已经申请过证书!", () => Certs().Apply(login, "pw", null, 0));
+            Plant(pending, 4, 10, -1);
             Plant(pending, 1, 10);
             Fails("您已申请过证书,请先到后台获得审批后再申请!", () => Certs().Apply(pending, "pw", null, 0));
         }
 
         [Fact]
-        public void GetCertGuidAndGetCertReturnTheValidCertificate()
+        public void GetCertGuidAndGetCertReturnTheValidCertificateAndGetCertRefusesAPendingOrExpiredOne()
         {
             string login = Id();
             Guid guid = Plant(login, 2, 10);
             Assert.Equal(guid, Certs().GetCertGuid(login));
             Assert.Equal("info\nkey", Certs().GetCert(guid));
+            Fails("证书未通过审核!", () => Certs().GetCert(Plant(login, 1, 10)));
+            Fails("证书已过期!", () => Certs().GetCert(Plant(login, 2, -1)));
         }
 
         [Fact]
@@ -87,13 +101,16 @@ namespace ZENSANIA.Explorer.BLL.Tests
         }
 
         [Fact]
-        public void UpdateCertIssuesANewCertificateOnlyForItsApplicant()
+        public void UpdateCertIssuesANewCertificateOnlyForItsApplicantAndMarksTheOldOneUpdated()
         {
-            string login = Id();
+            string login = Applicant();
             Guid old = Plant(login, 2, 10);
             Fails("只有申请人才能更新证书!", () => Certs().UpdateCert(Id(), "pw", old));
+            Fails("密码错误!", () => Certs().UpdateCert(login, "wrong", old));
             Guid guid = Certs().UpdateCert(login, "pw", old);
             Assert.NotEqual(old, guid);
+            Assert.Equal(3, Row(old).CertState);
+            Assert.Equal(guid, Certs().GetCertGuid(login));
             Certificate c = Row(guid);
             Assert.Equal(2, c.CertState);
             Assert.Equal(10, Math.Round((c.EndTime - c.StartTime).TotalDays));
@@ -105,9 +122,10 @@ namespace ZENSANIA.Explorer.BLL.Tests
         [Fact]
         public void RevokeCertSetsStateFourAfterWhichTheCertificateIsRefused()
         {
-            string login = Id();
+            string login = Applicant();
             Guid guid = Plant(login, 2, 10);
             Fails("只有申请人才能吊销证书!", () => Certs().RevokeCert(Id(), "pw", guid));
+            Fails("密码错误!", () => Certs().RevokeCert(login, "wrong", guid));
             Certs().RevokeCert(login, "pw", guid);
             Assert.Equal(4, Row(guid).CertState);
             Fails("证书已被吊销!", () => Certs().GetCert(guid));
