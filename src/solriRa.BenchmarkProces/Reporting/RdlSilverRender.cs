@@ -453,9 +453,10 @@ namespace ZENSANIA.Reporting
         private void SetError(int severity, string format, params object[] args)
         {
             string msg;
+            msg = string.Format(format, args);
             try
             {
-                Logger.Error(string.Format(@"An error occured while trying to parse the definition for the RDL.  <br>Error message: {0}", string.Format(format, args)));
+                Logger.Error(string.Format(@"An error occured while trying to parse the definition for the RDL.  <br>Error message: {0}", msg));
             }
             catch // Just in case something goes wrong in the logging
             {
@@ -465,7 +466,6 @@ namespace ZENSANIA.Reporting
             if (m_errorSeverity < severity)
                 m_errorSeverity = severity;
 
-            msg = string.Format(format, args);
             if (m_errors == null) m_errors = new List<string>();
             m_errors.Add(msg);
         }
