@@ -5,9 +5,9 @@ namespace ZENSANIA.Explorer.BLL
 	public partial class BugService
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void tXKsK4fgKjru7KCpkl(object c)
+		internal static void Initialize(object service)
 		{
-			RuntimeSupport.Initializer.Ly9cDTXzV5xMd();
+			RuntimeSupport.Initializer.LoadStrings();
 		}
 	}
 }

@@ -31,18 +31,18 @@ namespace ZENSANIA.Explorer.BLL
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public BugService()
 		{
-			tXKsK4fgKjru7KCpkl(this);
+			Initialize(this);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBugId(object c, object d)
+		internal static void SetBugId(Bug bug, string id)
 		{
-			((Bug)c).ID = (string)d;
+			bug.ID = id;
 		}
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void SetBugState(object c, int d)
+		internal static void SetBugState(Bug bug, int state)
 		{
-			((Bug)c).BugState = d;
+			bug.BugState = state;
 		}
 	}
 }

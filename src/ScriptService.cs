@@ -50,19 +50,19 @@ namespace ZENSANIA.Explorer.BLL
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void AppendOutput(object c)
+		private void AppendOutput(object value)
 		{
-			if (c == null)
+			if (value == null)
 			{
-				output.AppendLine(LookupStrings.StringTable.uuDB2i5uIM(102));
+				output.AppendLine(LookupStrings.StringTable.GetString(102));
 			}
-			else if (c is DateTime)
+			else if (value is DateTime)
 			{
-				output.AppendLine(((DateTime)c).ToString(LookupStrings.StringTable.uuDB2i5uIM(114)));
+				output.AppendLine(((DateTime)value).ToString(LookupStrings.StringTable.GetString(114)));
 			}
 			else
 			{
-				output.AppendLine(c.ToString());
+				output.AppendLine(value.ToString());
 			}
 		}
 
@@ -105,11 +105,11 @@ namespace ZENSANIA.Explorer.BLL
 			}
 			catch (ZENSANIA.Script.ScriptCompileException e)
 			{
-				result = string.Concat(LookupStrings.StringTable.uuDB2i5uIM(156), e.Message);
+				result = string.Concat(LookupStrings.StringTable.GetString(156), e.Message);
 			}
 			catch (ZENSANIA.Script.ScriptException e)
 			{
-				result = string.Concat(LookupStrings.StringTable.uuDB2i5uIM(174), e.Message);
+				result = string.Concat(LookupStrings.StringTable.GetString(174), e.Message);
 			}
 			return result;
 		}

@@ -32,7 +32,7 @@ namespace PasswordHashing
 		{
 			if (password == null)
 			{
-				throw new ArgumentNullException(StringTable.uuDB2i5uIM(6462), StringTable.uuDB2i5uIM(6482));
+				throw new ArgumentNullException(StringTable.GetString(6462), StringTable.GetString(6482));
 			}
 			byte[] bts = Encoding.UTF8.GetBytes(password);
 			bts = Hash.Compute(bts, SHA256Length);
@@ -56,15 +56,15 @@ namespace PasswordHashing
 		{
 			if (password == null)
 			{
-				throw new ArgumentNullException(StringTable.uuDB2i5uIM(6504), StringTable.uuDB2i5uIM(6524));
+				throw new ArgumentNullException(StringTable.GetString(6504), StringTable.GetString(6524));
 			}
 			if (cipher == null)
 			{
-				throw new ArgumentNullException(StringTable.uuDB2i5uIM(6546), StringTable.uuDB2i5uIM(6556));
+				throw new ArgumentNullException(StringTable.GetString(6546), StringTable.GetString(6556));
 			}
 			if (cipher.Length != SHA256Length * 2)
 			{
-				throw new ArgumentException(StringTable.uuDB2i5uIM(6578), StringTable.uuDB2i5uIM(6624));
+				throw new ArgumentException(StringTable.GetString(6578), StringTable.GetString(6624));
 			}
 			byte[] bts = Encoding.UTF8.GetBytes(password);
 			bts = Hash.Compute(bts, SHA256Length);

@@ -5,9 +5,9 @@ namespace PasswordProviding
 	internal partial class PasswordProviderLocator
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void QDqM350xn1fUnw7npl(object c)
+		internal static void Initialize(object locator)
 		{
-			RuntimeSupport.Initializer.Ly9cDTXzV5xMd();
+			RuntimeSupport.Initializer.LoadStrings();
 		}
 	}
 }

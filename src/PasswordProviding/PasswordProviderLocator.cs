@@ -43,10 +43,10 @@ namespace PasswordProviding
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private PasswordProviderLocator()
 		{
-			QDqM350xn1fUnw7npl(this);
+			Initialize(this);
 			try
 			{
-				PasswordProvider = ResolveComponent(GetContext().Container, LookupStrings.StringTable.uuDB2i5uIM(60)) as ZENSANIA.Explorer.IPasswordProvider;
+				PasswordProvider = ResolveComponent(GetContext().Container, LookupStrings.StringTable.GetString(60)) as ZENSANIA.Explorer.IPasswordProvider;
 			}
 			catch
 			{}
@@ -74,9 +74,9 @@ namespace PasswordProviding
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object ResolveComponent(object c, object d)
+		internal static object ResolveComponent(ZENSANIA.Objects.IContainer container, string id)
 		{
-			return ((ZENSANIA.Objects.IContainer)c).GetComponentInstance((string)d);
+			return container.GetComponentInstance(id);
 		}
 	}
 }

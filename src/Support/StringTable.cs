@@ -9,15 +9,10 @@ namespace LookupStrings
     {
         internal static Dictionary<int, string> Strings;
 
-        public static string uuDB2i5uIM(int offset)
-        {
-            RuntimeSupport.Initializer.Ly9cDTXzV5xMd();
-            return Strings[offset];
-        }
-
         public static string GetString(int offset)
         {
-            return uuDB2i5uIM(offset);
+            RuntimeSupport.Initializer.LoadStrings();
+            return Strings[offset];
         }
     }
 }
@@ -31,7 +26,7 @@ namespace RuntimeSupport
     {
         private static readonly object syncRoot = new object();
 
-        public static void Ly9cDTXzV5xMd()
+        public static void LoadStrings()
         {
             lock (syncRoot)
             {

@@ -12,7 +12,7 @@ namespace TempFileStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static string WriteTempFile(string directory, byte[] data)
         {
-            if (((TempFileWriter.TempFileCleaner)TempFileWriter.GetCleaner()).Directory.Length == 0)
+            if (TempFileWriter.GetCleaner().Directory.Length == 0)
             {
                 TempFileWriter.ApplyDirectory(TempFileWriter.TempFileCleaner.GetInstance(), directory);
             }
@@ -50,7 +50,7 @@ namespace TempFileStorage
                 do
                 {
                     int number = random.Next();
-                    fileName = (string)TempFileWriter.ConcatStrings(StringTable.uuDB2i5uIM(6400), number.ToString(), StringTable.uuDB2i5uIM(6414));
+                    fileName = TempFileWriter.ConcatStrings(StringTable.GetString(6400), number.ToString(), StringTable.GetString(6414));
                     path = directory + System.IO.Path.DirectorySeparatorChar.ToString() + fileName;
                     fileInfo = new FileInfo(path);
                 }
@@ -74,27 +74,27 @@ namespace TempFileStorage
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object GetCleaner()
+        private static TempFileWriter.TempFileCleaner GetCleaner()
         {
             return TempFileWriter.TempFileCleaner.GetInstance();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ApplyDirectory(object cleaner, object directory)
+        private static void ApplyDirectory(TempFileWriter.TempFileCleaner cleaner, string directory)
         {
-            ((TempFileWriter.TempFileCleaner)cleaner).SetDirectory((string)directory);
+            cleaner.SetDirectory(directory);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void WriteBytes(object stream, object buffer, int offset, int count)
+        internal static void WriteBytes(Stream stream, byte[] buffer, int offset, int count)
         {
-            ((Stream)stream).Write((byte[])buffer, offset, count);
+            stream.Write(buffer, offset, count);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static object ConcatStrings(object first, object second, object third)
+        internal static string ConcatStrings(string first, string second, string third)
         {
-            return (string)first + (string)second + (string)third;
+            return first + second + third;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -106,7 +106,7 @@ namespace TempFileStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void InitializeDependencies()
         {
-            Initializer.Ly9cDTXzV5xMd();
+            Initializer.LoadStrings();
         }
 
         private class TempFileCleaner
@@ -139,7 +139,7 @@ namespace TempFileStorage
             [MethodImpl(MethodImplOptions.NoInlining)]
             private void RemoveExpiredFiles(object state)
             {
-                string[] files = (string[])TempFileWriter.TempFileCleaner.GetFiles(this.Directory);
+                string[] files = TempFileWriter.TempFileCleaner.GetFiles(this.Directory);
                 foreach (string file in files)
                 {
                     DateTime creationTime = File.GetCreationTime(file);
@@ -182,15 +182,15 @@ namespace TempFileStorage
             [MethodImpl(MethodImplOptions.NoInlining)]
             static TempFileCleaner()
             {
-                Initializer.Ly9cDTXzV5xMd();
+                Initializer.LoadStrings();
                 TempFileWriter.TempFileCleaner.instance = null;
                 TempFileWriter.TempFileCleaner.syncRoot = new object();
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal static object GetFiles(object directory)
+            internal static string[] GetFiles(string directory)
             {
-                return System.IO.Directory.GetFiles((string)directory);
+                return System.IO.Directory.GetFiles(directory);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -200,9 +200,9 @@ namespace TempFileStorage
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal static void DeleteFile(object path)
+            internal static void DeleteFile(string path)
             {
-                File.Delete((string)path);
+                File.Delete(path);
             }
 
             private static TempFileWriter.TempFileCleaner instance;
