@@ -391,7 +391,7 @@ namespace ZENSANIA.Explorer.BLL
                 {
                     int fileLen = (int)fs.Length;
                     byte[] buffer = new byte[fileLen];
-                    int bytesRead = fs.Read(buffer, 0, fileLen);
+                    fs.Read(buffer, 0, fileLen);
 
                     return buffer;
                 }

@@ -15,23 +15,22 @@ namespace ZENSANIA.Explorer.BLL
     {
         public List<DesktopItem> GetDesktopItems(string loginID)
         {
-            List<DesktopItem> list;
+            List<DesktopItem> items;
             DbEntities entities = new DbEntities();
             try
             {
-                List<Module> list2;
-                list = Enumerable.ToList<DesktopItem>(Queryable.OrderBy<DesktopItem, int>(Queryable.Where<DesktopItem>(entities.DesktopItems, value => value.LoginID == loginID), value => value.Counter));
-                if (list.Count == 0)
+                List<Module> modules;
+                items = Enumerable.ToList<DesktopItem>(Queryable.OrderBy<DesktopItem, int>(Queryable.Where<DesktopItem>(entities.DesktopItems, value => value.LoginID == loginID), value => value.Counter));
+                if (items.Count == 0)
                 {
-                    list2 = Enumerable.ToList<Module>(Queryable.Select<Module, Module>(entities.Modules, value => new Module { Guid = value.Guid, Name = value.Name, Attributes = value.Attributes, SortCode = value.SortCode }));
-                    if (list2.Count > 0)
+                    modules = Enumerable.ToList<Module>(Queryable.Select<Module, Module>(entities.Modules, value => new Module { Guid = value.Guid, Name = value.Name, Attributes = value.Attributes, SortCode = value.SortCode }));
+                    if (modules.Count > 0)
                     {
-                        List<Module> source = list2;
-                        list2 = Enumerable.ToList<Module>(Enumerable.OrderBy<Module, int>(source, value => value.SortCode));
-                        DbTransaction transaction = ((DataContext) entities).CreateTransaction();
+                        modules = Enumerable.ToList<Module>(Enumerable.OrderBy<Module, int>(modules, value => value.SortCode));
+                        DbTransaction transaction = entities.CreateTransaction();
                         try
                         {
-                            foreach (Module module in list2)
+                            foreach (Module module in modules)
                             {
                                 if (module.Used)
                                 {
@@ -40,7 +39,7 @@ namespace ZENSANIA.Explorer.BLL
                                         LoginID = loginID,
                                         Counter = 0
                                     };
-                                    list.Add(item);
+                                    items.Add(item);
                                     LinqExtensions.Insert<DesktopItem>(entities.DesktopItems, item);
                                 }
                             }
@@ -63,7 +62,7 @@ namespace ZENSANIA.Explorer.BLL
                     entities.Dispose();
                 }
             }
-            return list;
+            return items;
         }
 
         public void UpdateDesktopItemCounter(string loginID, string module)

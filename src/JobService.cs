@@ -35,7 +35,7 @@ namespace ZENSANIA.Explorer.BLL
                 }
             }
 
-            MessageExchange.Singleton.Publish(StartupModule.PrimaryLabel, jobID);
+            MessageExchange.Singleton.Publish(StartupModule.JobChangedLabel, jobID);
         }
 
         /// <summary>
@@ -58,12 +58,12 @@ namespace ZENSANIA.Explorer.BLL
                 }
             }
 
-            MessageExchange.Singleton.Publish(StartupModule.PrimaryLabel, job.JobID);
+            MessageExchange.Singleton.Publish(StartupModule.JobChangedLabel, job.JobID);
         }
 
         public void Run(Guid jobID)
         {
-            MessageExchange.Singleton.Publish(StartupModule.SecondaryLabel, jobID);
+            MessageExchange.Singleton.Publish(StartupModule.RunJobLabel, jobID);
         }
     }
 }

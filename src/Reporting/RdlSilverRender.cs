@@ -574,7 +574,7 @@ namespace ZENSANIA.Reporting
                 if (pi is PageLine)
                 {
                     PageLine pl = pi as PageLine;
-                    RenderEase(pl.SI.BColorLeft, pl.SI.BStyleLeft, PtToPixX(pl.SI.BWidthLeft), xb,
+                    RenderLine(pl.SI.BColorLeft, pl.SI.BStyleLeft, PtToPixX(pl.SI.BWidthLeft), xb,
                         PtToPixX(pl.X), PtToPixY(pl.Y), PtToPixX(pl.X2), PtToPixY(pl.Y2));
                     continue;
                 }
@@ -703,14 +703,14 @@ namespace ZENSANIA.Reporting
                 return;
 
             StyleInfo si = pi.SI;
-            RenderEase(si.BColorTop, si.BStyleTop, PtToPixX(si.BWidthTop), xb, r.X, r.Y, r.Right, r.Y);
-            RenderEase(si.BColorRight, si.BStyleRight, PtToPixX(si.BWidthRight), xb, r.Right, r.Y, r.Right, r.Bottom);
-            RenderEase(si.BColorLeft, si.BStyleLeft, PtToPixX(si.BWidthLeft), xb, r.X, r.Y, r.X, r.Bottom);
-            RenderEase(si.BColorBottom, si.BStyleBottom, PtToPixX(si.BWidthBottom), xb, r.X, r.Bottom, r.Right, r.Bottom);
+            RenderLine(si.BColorTop, si.BStyleTop, PtToPixX(si.BWidthTop), xb, r.X, r.Y, r.Right, r.Y);
+            RenderLine(si.BColorRight, si.BStyleRight, PtToPixX(si.BWidthRight), xb, r.Right, r.Y, r.Right, r.Bottom);
+            RenderLine(si.BColorLeft, si.BStyleLeft, PtToPixX(si.BWidthLeft), xb, r.X, r.Y, r.X, r.Bottom);
+            RenderLine(si.BColorBottom, si.BStyleBottom, PtToPixX(si.BWidthBottom), xb, r.X, r.Bottom, r.Right, r.Bottom);
         }
 
         /// <summary>
-        /// Renders the ease.
+        /// Renders a line.
         /// </summary>
         /// <param name="c">The c.</param>
         /// <param name="bs">The bs.</param>
@@ -720,7 +720,7 @@ namespace ZENSANIA.Reporting
         /// <param name="y">The y.</param>
         /// <param name="xbr">The XBR.</param>
         /// <param name="ybr">The ybr.</param>
-        void RenderEase(System.Drawing.Color c, BorderStyleEnum bs, float w, StringBuilder xb, int x, int y, int xbr, int ybr)
+        void RenderLine(System.Drawing.Color c, BorderStyleEnum bs, float w, StringBuilder xb, int x, int y, int xbr, int ybr)
         {
             if (bs == BorderStyleEnum.None || (c.IsEmpty || w <= 0))
                 return; // never any border
@@ -940,10 +940,10 @@ namespace ZENSANIA.Reporting
             if (c.IsEmpty)
                 return @"Transparent";
 
-            string s = string.Format(@"#{0}{1}{2}", LC(c.R), LC(c.G), LC(c.B));
+            string s = string.Format(@"#{0}{1}{2}", ToHex(c.R), ToHex(c.G), ToHex(c.B));
             return s;
         }
-        private string LC(byte c)
+        private string ToHex(byte c)
         {
             string s = Convert.ToString(c, 16).ToUpperInvariant();
 

@@ -59,12 +59,12 @@ namespace Startup
         /// <summary>
         /// 作业已修改或删除
         /// </summary>
-        public const string PrimaryLabel = "ZENSANIA.Explorer.Job.Changed";
+        public const string JobChangedLabel = "ZENSANIA.Explorer.Job.Changed";
 
         /// <summary>
         /// 立即运行作业
         /// </summary>
-        public const string SecondaryLabel = "ZENSANIA.Explorer.Job.Run";
+        public const string RunJobLabel = "ZENSANIA.Explorer.Job.Run";
     }
 }
 

@@ -172,7 +172,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
         {
             string id = Id();
             Jobs.UpdateJob(NewJob(id, 2));
-            Assert.Equal(StartupModule.PrimaryLabel + " " + id, Published(() => Jobs.UpdateJob(NewJob(id, 1))));
+            Assert.Equal(StartupModule.JobChangedLabel + " " + id, Published(() => Jobs.UpdateJob(NewJob(id, 1))));
             Assert.Equal(new[] { 1, 1, 0 }, JobRows(id));
         }
 
@@ -191,7 +191,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
             string id = Id();
             Jobs.UpdateJob(NewJob(id, 2));
             new JobLog { JobID = id }.Insert();
-            Assert.Equal(StartupModule.PrimaryLabel + " " + id, Published(() => Jobs.DeleteJob(new Guid(id))));
+            Assert.Equal(StartupModule.JobChangedLabel + " " + id, Published(() => Jobs.DeleteJob(new Guid(id))));
             Assert.Equal(new[] { 0, 0, 0 }, JobRows(id));
         }
 
@@ -199,7 +199,7 @@ namespace ZENSANIA.Explorer.BLL.Tests
         public void RunPublishesTheJobOnTheRunLabel()
         {
             Guid id = Guid.NewGuid();
-            Assert.Equal(StartupModule.SecondaryLabel + " " + id.ToString().ToUpper(), Published(() => Jobs.Run(id)));
+            Assert.Equal(StartupModule.RunJobLabel + " " + id.ToString().ToUpper(), Published(() => Jobs.Run(id)));
         }
     }
 }
